@@ -50,7 +50,7 @@ namespace WebClientPlugin
 
         public string GetDBUpdate()
         {
-            return Installer.GetDbUpdateString();
+            return DbUpdate.GetPluginDbUpdateString();
         }
 
         public string GetForms()
@@ -644,7 +644,7 @@ namespace WebClientPlugin
             xmlitemset2.Add(CMapperXmlItem.GetItem("paramvalue", "ляляля выход выход!!!"));
 
             xmlitemset2 = new CMapperXmlItemSet(); xmlitemset1.SubSets.Add(xmlitemset2);
-            xmlitemset2.Name = "parameter"; xmlitemset2.IdName = "info";
+            xmlitemset2.Name = "parameter"; xmlitemset2.IdName = "dt";
             xmlitemset2.Add(CMapperXmlItem.GetItem("paramkey", "dt"));
             xmlitemset2.Add(CMapperXmlItem.GetItem("paramtype", 3, "datetime"));
             xmlitemset2.Add(CMapperXmlItem.GetItem("datetimeformat", "dd.MM.yyyy HH:mm:ss"));

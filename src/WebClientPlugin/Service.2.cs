@@ -14,7 +14,7 @@ namespace WebClientPlugin
                 return false;
             try
             {
-                string baseFull = System.IO.Path.GetFullPath(baseDir).TrimEnd('\\', '/') + "\\";
+                string baseFull = System.IO.Path.GetFullPath(baseDir).TrimEnd('\\', '/') + System.IO.Path.DirectorySeparatorChar;
                 string fileFull = System.IO.Path.GetFullPath(filePath);
                 return fileFull.StartsWith(baseFull, StringComparison.OrdinalIgnoreCase);
             }
@@ -891,6 +891,19 @@ namespace WebClientPlugin
                                                 R["errormsg"] = "db create error";
                                                 return R;
                                             }
+                                            Hashtable htModuleDB = new Hashtable();
+                                            htModuleDB["@modulecode"] = moduleid;
+                                            htModuleDB["@dbname"] = dbPrimaryDatabase;
+                                            htModuleDB["@dbuserlogin"] = dbPrimaryUserlogin;
+                                            htModuleDB["@dbuserpass"] = EncryptPass(dbPrimaryUserpass);
+                                            if( ! QueryToServer.ExecDbProcSelf("\r\nexec dbo.WO_InstalledModules_Update @modulecode = @modulecode, @dbname = @dbname, @dbuserlogin = @dbuserlogin, @dbuserpass = @dbuserpass\r\n", htModuleDB, out ds) )
+                                            {
+                                                R["result"] = 0;
+                                                R["error"] = (uint)1107;
+                                                R["errormsg"] = "db save module error";
+                                                return R;
+                                            }
+                                            bStaticDatabaseCreated = true;
                                     }
                                     finally
                                     {
@@ -991,7 +1004,6 @@ namespace WebClientPlugin
 
                                     }
                                 }
-                                bStaticDatabaseCreated = true;
                             }
 
                             strSQL = string.Format(

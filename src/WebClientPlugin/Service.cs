@@ -874,7 +874,7 @@ namespace WebClientPlugin {
         }
 
         private static bool IsPathInside(string fullPath, string baseDir) {
-            string root = Path.GetFullPath(baseDir).TrimEnd('\\', '/') + "\\";
+            string root = Path.GetFullPath(baseDir).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
             return fullPath.StartsWith(root, StringComparison.OrdinalIgnoreCase);
         }
     }

@@ -1,0 +1,1 @@
+console.log("web client 3.1.0");
