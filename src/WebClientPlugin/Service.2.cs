@@ -767,7 +767,8 @@ namespace WebClientPlugin
                                 {
                                     try
                                     {
-                                        if( ! internal_DropModuleDB(moduleid, dbPrimaryUserlogin, dbPrimaryUserpass, dbPrimaryDatabase, strDbNameMain, strDbNameControlCenter, strDbNameSettings) )
+                                        // The module stays installed: with no module id only a leftover database and login are dropped, not its rights.
+                                        if( ! internal_DropModuleDB("", dbPrimaryUserlogin, dbPrimaryUserpass, dbPrimaryDatabase, strDbNameMain, strDbNameControlCenter, strDbNameSettings) )
                                         {
                                             R["result"] = 0;
                                             R["error"] = (uint)1101;
@@ -909,7 +910,7 @@ namespace WebClientPlugin
                                     {
                                         if( ! bStaticDatabaseCreated )
                                         {
-                                            internal_DropModuleDB(moduleid, dbPrimaryUserlogin, dbPrimaryUserpass, dbPrimaryDatabase, strDbNameMain, strDbNameControlCenter, strDbNameSettings);
+                                            internal_DropModuleDB("", dbPrimaryUserlogin, dbPrimaryUserpass, dbPrimaryDatabase, strDbNameMain, strDbNameControlCenter, strDbNameSettings);
                                         }
                                     }
                                 }

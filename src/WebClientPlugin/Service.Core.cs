@@ -146,7 +146,7 @@ namespace WebClientPlugin {
         /// Runs a GET through CWebRequest and waits for it. ResponseContent is the body decoded with
         /// the given encoding.
         /// </summary>
-        static EWebResult internal_MakeWebRequest(string url, int timeoutMs, Encoding encoding, out WaitObject waitObject) {
+        internal static EWebResult internal_MakeWebRequest(string url, int timeoutMs, Encoding encoding, out WaitObject waitObject) {
             waitObject = new WaitObject();
             Hashtable data = new Hashtable();
             data["id"] = Guid.NewGuid();
