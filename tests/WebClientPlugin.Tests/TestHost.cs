@@ -157,7 +157,7 @@ namespace WebClientPlugin.Tests
 
         public static string[] Values(ArrayList rows, string key)
         {
-            return rows.Cast<Hashtable>().Select(r => Utils.IsNullString(r[key], "")).OrderBy(s => s).ToArray();
+            return rows.Cast<Hashtable>().Select(r => Utils.IsNullString(r[key], "")).OrderBy(s => s, StringComparer.Ordinal).ToArray();
         }
     }
 }
