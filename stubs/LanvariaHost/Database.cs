@@ -768,11 +768,12 @@ namespace LanvariaHost
             return type == null ? null : (object)Utils.IsNullInt(type["id"], 0);
         }
 
-        /// <summary>The type given as a number (when &gt;= 0), else resolved from @objecttypecode.</summary>
+        /// <summary>The type given as a number (when &gt;= 0), else resolved from @objecttypecode; NULL when there is no such type.</summary>
         object TypeOf(Hashtable a, string key)
         {
             int type = Utils.IsNullInt(a[key], -1);
-            return type >= 0 ? type : ResolveType(S(a, "modulecode"), S(a, "objecttypecode"));
+            if (type < 0) return ResolveType(S(a, "modulecode"), S(a, "objecttypecode"));
+            return Find("objecttypes", r => Eq(r["id"], type)) == null ? null : (object)type;
         }
 
         void PrivilegeTable(object type)
