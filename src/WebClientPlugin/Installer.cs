@@ -18,7 +18,7 @@ namespace WebClientPlugin
         public static void CheckInstallConfig()
         {
             Hashtable paths = QueryToServer.GetPath();
-            if (paths == null || paths.Count == 0)
+            if (paths.Count == 0)
             {
                 QueryToServer.Log(0, "install check: the server gave no web client folders");
                 return;
@@ -47,17 +47,22 @@ namespace WebClientPlugin
         /// <summary>Marks the server's databases trustworthy for the procedures that run as self.</summary>
         public static void SetTrustworthyToDB()
         {
-            string[] dbNames = {
-                Utils.IsNullString(QueryToServer.GetConfigurationValue("DBName"), "lanvaria"),
-                Utils.IsNullString(QueryToServer.GetConfigurationValue("DBNameCC"), "lanvaria_cc_temp"),
-                Utils.IsNullString(QueryToServer.GetConfigurationValue("DBNameSettings"), "lanvaria_settings") };
-            foreach (string dbName in dbNames)
+            foreach (string dbName in GetServerDbNames())
             {
                 Hashtable parameters = new Hashtable();
                 parameters["@dbname"] = dbName;
                 DataSet ds;
                 QueryToServer.ExecDbProcSelf("exec dbo.WO_Database_SetTRUSTWORTHY @dbname = @dbname", parameters, out ds);
             }
+        }
+
+        /// <summary>The configured names of the server's main, CC and settings databases.</summary>
+        public static string[] GetServerDbNames()
+        {
+            return new[] {
+                Utils.IsNullString(QueryToServer.GetConfigurationValue("DBName"), "lanvaria"),
+                Utils.IsNullString(QueryToServer.GetConfigurationValue("DBNameCC"), "lanvaria_cc_temp"),
+                Utils.IsNullString(QueryToServer.GetConfigurationValue("DBNameSettings"), "lanvaria_settings") };
         }
     }
 }

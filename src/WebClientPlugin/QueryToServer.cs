@@ -41,11 +41,11 @@ namespace WebClientPlugin
             return Value(Query("20503", "key", key), "value");
         }
 
-        /// <summary>The web client's folders: temp, www and work.</summary>
+        /// <summary>The web client's folders: temp, www and work; empty when the server gives none.</summary>
         public static Hashtable GetPath()
         {
             // 20504: -> "temp", "www", "work"
-            return Query("20504");
+            return Query("20504") ?? new Hashtable();
         }
 
         public static string GetCurrentLang()

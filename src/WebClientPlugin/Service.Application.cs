@@ -25,9 +25,9 @@ namespace WebClientPlugin {
             }
             try {
                 Hashtable paths = QueryToServer.GetPath();
-                string tempDir = paths == null ? "" : Utils.IsNullString(paths["temp"], "");
-                string wwwDir = paths == null ? "" : Utils.IsNullString(paths["www"], "");
-                string workDir = paths == null ? "" : Utils.IsNullString(paths["work"], "");
+                string tempDir = Utils.IsNullString(paths["temp"], "");
+                string wwwDir = Utils.IsNullString(paths["www"], "");
+                string workDir = Utils.IsNullString(paths["work"], "");
                 if (string.IsNullOrWhiteSpace(tempDir) || string.IsNullOrWhiteSpace(wwwDir)) return internal_Error(1010, "plugin query error");
                 string tempPath = Path.Combine(tempDir, string.Format("Application_{0}", Guid.NewGuid().ToString().Substring(0, 8)));
                 try {

@@ -97,6 +97,17 @@ namespace WebClientPlugin {
             return module == null ? EDbModuleExistsResult.NotExists : EDbModuleExistsResult.Exists;
         }
 
+        /// <summary>Null when the module is installed, else the error to return (1118, 1004).</summary>
+        static Hashtable internal_FindModule(string moduleId, out CModuleData module) {
+            switch (internal_GetModuleDB(moduleId, out module)) {
+                case EDbModuleExistsResult.ErrorQuery:
+                    return internal_Error(1118, "db error");
+                case EDbModuleExistsResult.NotExists:
+                    return internal_Error(1004, "module is not installed");
+            }
+            return null;
+        }
+
         /// <summary>The installed modules (all when moduleId is null); null on a database error.</summary>
         static List<CModuleData> internal_GetModules(string moduleId) {
             Hashtable parameters = new Hashtable();
@@ -108,7 +119,6 @@ namespace WebClientPlugin {
             List<CModuleData> modules = new List<CModuleData>();
             foreach (Hashtable row in internal_TableToList(ds.Tables[0])) {
                 CModuleData module = new CModuleData();
-                module.id = Utils.IsNullGuid(row["id"], Guid.Empty);
                 module.code = Utils.IsNullString(row["code"], "");
                 module.name = Utils.IsNullString(row["name"], "");
                 module.descr = Utils.IsNullString(row["descr"], "");

@@ -52,14 +52,9 @@ namespace WebClientPlugin {
                     isBusyApp = true;
                 }
                 CModuleData module;
-                switch (internal_GetModuleDB(moduleId, out module)) {
-                    case EDbModuleExistsResult.ErrorQuery:
-                        return internal_Error(1118, "db error");
-                    case EDbModuleExistsResult.NotExists:
-                        return internal_Error(1004, "module is not installed");
-                }
-                Hashtable paths = QueryToServer.GetPath();
-                string wwwDir = paths == null ? "" : Utils.IsNullString(paths["www"], "");
+                Hashtable error = internal_FindModule(moduleId, out module);
+                if (error != null) return error;
+                string wwwDir = Utils.IsNullString(QueryToServer.GetPath()["www"], "");
                 if (string.IsNullOrWhiteSpace(wwwDir)) return internal_Error(1010, "plugin query error");
                 Hashtable parameters = new Hashtable();
                 parameters["@modulecode"] = module.code;
@@ -67,10 +62,8 @@ namespace WebClientPlugin {
                 if (!QueryToServer.ExecDbProcSelf("\r\nexec dbo.WO_InstalledModules_Remove @modulecode = @modulecode\r\n", parameters, out ds)) {
                     return internal_Error(1118, "db error");
                 }
-                if (!internal_DropModuleDB(module.code, module.dbuserlogin, module.dbuserpass, module.dbname,
-                        Utils.IsNullString(QueryToServer.GetConfigurationValue("DBName"), "lanvaria"),
-                        Utils.IsNullString(QueryToServer.GetConfigurationValue("DBNameCC"), "lanvaria_cc_temp"),
-                        Utils.IsNullString(QueryToServer.GetConfigurationValue("DBNameSettings"), "lanvaria_settings"))) {
+                string[] dbNames = Installer.GetServerDbNames();
+                if (!internal_DropModuleDB(module.code, module.dbuserlogin, module.dbuserpass, module.dbname, dbNames[0], dbNames[1], dbNames[2])) {
                     return internal_Error(1101, "db remove error");
                 }
                 FileOperator.DirectoryDelete(Path.Combine(wwwDir, string.Format("Modules\\{0}", module.code)));

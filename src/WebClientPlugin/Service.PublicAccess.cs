@@ -95,12 +95,8 @@ namespace WebClientPlugin {
                 return internal_Error(1121, "access denied");
             }
             CModuleData module;
-            switch (internal_GetModuleDB(moduleId, out module)) {
-                case EDbModuleExistsResult.ErrorQuery:
-                    return internal_Error(1118, "db error");
-                case EDbModuleExistsResult.NotExists:
-                    return internal_Error(1004, "module is not installed");
-            }
+            Hashtable error = internal_FindModule(moduleId, out module);
+            if (error != null) return error;
             if (string.IsNullOrEmpty(module.dbname)) return internal_Error(1123, "module has no database");
             StringBuilder sql = new StringBuilder();
             sql.Append(string.Format("\r\nexec [{0}]", proc));
@@ -170,8 +166,7 @@ namespace WebClientPlugin {
             if (string.IsNullOrWhiteSpace(moduleId) || moduleId.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || moduleId.Trim('.').Length == 0 || idObject == Guid.Empty) {
                 return internal_Error(1001, "invalid parameters");
             }
-            Hashtable paths = QueryToServer.GetPath();
-            string workDir = paths == null ? "" : Utils.IsNullString(paths["work"], "");
+            string workDir = Utils.IsNullString(QueryToServer.GetPath()["work"], "");
             if (string.IsNullOrWhiteSpace(workDir)) return internal_Error(1010, "plugin query error");
             file = Path.Combine(workDir, string.Format("PublicAccess\\{0}\\{1}.json", moduleId, idObject));
             return null;

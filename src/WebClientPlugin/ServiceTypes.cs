@@ -44,7 +44,6 @@ namespace WebClientPlugin
     /// <summary>A row of WO_InstalledModules; dbuserpass in clear.</summary>
     class CModuleData
     {
-        public Guid id;
         public string code = "";
         public string name = "";
         public string descr = "";
