@@ -128,8 +128,8 @@ namespace WebClientPlugin
                     parameter.Name = "parameter";
                     parameter.IdName = (string)entry.Key;
                     parameter.Add(CMapperXmlItem.GetItem("type", SqlTypeName(entry.Value)));
-                    if (entry.Value != null && !(entry.Value is DBNull))
-                        parameter.Add(CMapperXmlItem.GetItem("value", entry.Value is DateTime ? ((DateTime)entry.Value).ToString("o") : Utils.IsNullString(entry.Value, "")));
+                    if (entry.Value != null)
+                        parameter.Add(CMapperXmlItem.GetItem("value", Utils.IsNullString(entry.Value, "")));
                     set.SubSets.Add(parameter);
                 }
             }
@@ -151,8 +151,7 @@ namespace WebClientPlugin
             if (value is bool) return "bit";
             if (value is int) return "int";
             if (value is long) return "bigint";
-            if (value is double || value is float || value is decimal) return "float";
-            if (value is DateTime) return "datetime";
+            if (value is double) return "float";
             return "nvarchar";
         }
 

@@ -1006,6 +1006,7 @@ namespace WebClientPlugin
                                     }
                                 }
                             }
+                            }
 
                             strSQL = string.Format(
     @"
@@ -1434,7 +1435,6 @@ exec WO_UserRoles_EnableModuleRights
 
                             
                             QueryToServer.ReloadPBXSS();
-                        }
                     }
 
                 }

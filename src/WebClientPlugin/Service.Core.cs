@@ -3,7 +3,6 @@ namespace WebClientPlugin {
     using System.Collections;
     using System.Collections.Generic;
     using System.Data;
-    using System.IO;
     using System.Security.Cryptography;
     using System.Text;
     using lanvaria.Objects;

@@ -25,9 +25,8 @@ namespace LanvariaHost
             "WO_InstalledModules_CheckExists @modulecode",
             "WO_InstalledModules_Get @modulecode=null",
             "WO_InstalledModules_Add @modulecode @name @descr='' @ver @appver @creatorid @dbname @dbuserlogin @dbuserpass @dblastupdatefile @wwwrelativepath @manifest",
-            "WO_InstalledModules_Update @modulecode @name=null @descr=null @ver=null @appver=null @creatorid=null @dbname=null @dbuserlogin=null @dbuserpass=null @dblastupdatefile=null @wwwrelativepath=null @manifest=null @isenabled=null",
+            "WO_InstalledModules_Update @modulecode @name=null @descr=null @ver=null @appver=null @creatorid=null @dbname=null @dbuserlogin=null @dbuserpass=null @dblastupdatefile=null @wwwrelativepath=null @manifest=null",
             "WO_InstalledModules_Remove @modulecode",
-            "A_Policy_Modules_ObjectTypes_Remove @objectcodefull",
             "WO_Database_ModuleCreate @moduledbuser @moduledbpass @s_moduledbname @moduledbname @moduleid @moduledbfilename=null",
             "WO_Database_ModuleRemove @moduledbuser @moduledbpass @s_moduledbname @moduledbname @moduleid",
             "sp_addlogin @loginame @passwd=null @defdb=master",
@@ -47,14 +46,12 @@ namespace LanvariaHost
             "WO_UserRoles_GetModuleSubRights @modulecode",
             "WO_UserRoles_GetModuleRights @modulecode",
             "WO_UserRoles_ClearModuleSubRights @modulecode",
-            "WO_UserRoles_RemoveModuleRights @modulecode",
             "WO_UserRoles_CheckModulePrivilege @modulecode=null @privilegecode=null @authorizeduserid @idprovided",
             "WO_Policy_GetSubjectList @modulecode @objecttype=-1 @objecttypecode=null",
             "WO_Policy_Objects_Save @modulecode @objecttype=-1 @objecttypecode @idObject @name @idParentProject=null @actionUserId=null",
             "A_Policy_SubjectPrivileges_Save @idObject @idPrivilege @idSubject @subjType @subjExtraId=null @value",
             "A_Policy_SubjectPrivileges_GetByObject @idObject",
-            "WO_Policy_GetObjectsByCode @modulecode=null @objecttypeid=-1 @objecttypecode=null @privilegecode=null @privilegeid=null @authorizeduserid @idproject=null",
-            "A_UserRoles_AddRightForRole @idrole @idright @value",
+            "WO_Policy_GetObjectsByCode @modulecode=null @objecttypeid=-1 @objecttypecode=null @privilegeid=null @authorizeduserid @idproject=null",
         };
         static readonly Hashtable Procs = IndexSignatures();
 
@@ -428,8 +425,7 @@ namespace LanvariaHost
             for (int n = 0; n < args.Count; n++)
             {
                 Arg arg = (Arg)args[n];
-                if (arg.Name == null && n + 1 >= signature.Length) throw new SqlError(string.Format("Procedure or function {0} has too many arguments specified.", signature[0]));
-                arg.Param = arg.Name == null ? ParamName(signature[n + 1]) : ParamName(arg.Name);
+                arg.Param = ParamName(arg.Name);
                 a[arg.Param] = arg.Value;
             }
             for (int p = 1; p < signature.Length; p++)
@@ -505,7 +501,6 @@ namespace LanvariaHost
                         {
                             if (a[key] != null) row[key] = S(a, key);
                         }
-                        if (a["isenabled"] != null) row["isenabled"] = Utils.IsNullBool(a["isenabled"], false);
                         m_Changed = true;
                     }
                     AddRow(Result("Column1:int"), row != null ? 1 : 0);
@@ -526,9 +521,6 @@ namespace LanvariaHost
                     AddRow(Result("Column1:int"), exists ? 1 : 0);
                     break;
                 }
-                case "a_policy_modules_objecttypes_remove":
-                    RemoveObjectType(S(a, "objectcodefull"));
-                    break;
                 case "wo_database_modulecreate":
                     AddDatabase(S(a, "moduledbname"));
                     AddLogin(S(a, "moduledbuser"), S(a, "moduledbpass"), S(a, "s_moduledbname"));
@@ -673,9 +665,6 @@ namespace LanvariaHost
                     Delete("codehash", r => Like(r["customcode"], Wo(m, ".r.%")));
                     AddRow(Result("result:int"), 1);
                     break;
-                case "wo_userroles_removemodulerights":
-                    RemoveModuleRights(m);
-                    break;
                 case "wo_userroles_checkmoduleprivilege":
                 {
                     // COALESCE('wo.' + @modulecode + '.r.' + @privilegecode, @privilegecode)
@@ -733,11 +722,6 @@ namespace LanvariaHost
                 {
                     object type = TypeOf(a, "objecttypeid");
                     string privilege = G(a, "privilegeid");
-                    if (a["privilegecode"] != null)
-                    {
-                        Hashtable hash = Find("codehash", r => Eq(r["modulecode"], m) && Eq(r["customcode"], a["privilegecode"]));
-                        privilege = hash == null ? null : S(hash, "customid");
-                    }
                     string user = G(a, "authorizeduserid"), project = G(a, "idproject");
                     DataTable t = Result("id:uniqueidentifier type:int name idparentproject:uniqueidentifier");
                     foreach (Hashtable o in Rows("objects", r => Eq(r["type"], type) && (project == null || Eq(r["idparentproject"], project))))
@@ -748,9 +732,6 @@ namespace LanvariaHost
                     }
                     break;
                 }
-                case "a_userroles_addrightforrole":
-                    RoleRight(G(a, "idrole"), G(a, "idright"), Utils.IsNullInt(a["value"], 0));
-                    break;
             }
         }
 

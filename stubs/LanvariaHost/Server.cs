@@ -210,7 +210,6 @@ namespace LanvariaHost
                 case "bigint": return long.Parse(value, CultureInfo.InvariantCulture);
                 case "float": return double.Parse(value, NumberStyles.Float, CultureInfo.InvariantCulture);
                 case "bit": return Utils.IsNullBool(value, false);
-                case "datetime": return DateTime.Parse(value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
                 default: return value;
             }
         }

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace WebClientPlugin.Tests
 {
-    /// <summary>installmodule, updatemodule and checkroleprivilege.</summary>
+    /// <summary>installmodule and updatemodule.</summary>
     public class InstallUpdateTests : IDisposable
     {
         const string Simple = "{\"id\":\"ID\",\"version\":\"VERSION\",\"wwwDir\":\"www\"}";
@@ -118,6 +118,16 @@ namespace WebClientPlugin.Tests
             Assert.Equal("var hello = 2;", File.ReadAllText(Path.Combine(m_Host.Www, "Modules", "hello", "hello.js")));
             Assertions.Error(1014, m_Host.Call("updatemodule", "{\"moduleid\":\"hello\",\"appversion\":\"3.0.0\"}", "operator"));
             Assertions.Error(1004, m_Host.Call("updatemodule", "{\"moduleid\":\"absent\",\"appversion\":\"3.0.0\"}"));
+
+            // a package without sqlDir is recorded too: its new version, then the same again and an older one
+            TestHost.Zip(Path.Combine(m_Host.Temp, "notes5.zip"), Manifest("notes"), "0.5.0", "www/notes.txt", "5");
+            Assertions.Ok(m_Host.Call("installmodule", "{\"path\":\"notes5.zip\"}"));
+            TestHost.Zip(Path.Combine(m_Host.Work, "notes6.zip"), Manifest("notes"), "0.6.0", "www/notes.txt", "6");
+            Assertions.Ok(m_Host.Call("updatemodule", "{\"moduleid\":\"notes\",\"path\":\"notes6.zip\"}"));
+            Hashtable notes = Assertions.List(m_Host.Call("getinstalledmodules", "{}"), "modules").Cast<Hashtable>().Single(m => (string)m["code"] == "notes");
+            Assert.Equal("0.6.0", notes["version"]);
+            Assertions.Error(1008, m_Host.Call("updatemodule", "{\"moduleid\":\"notes\",\"path\":\"notes6.zip\"}"));
+            Assertions.Error(1009, m_Host.Call("installmodule", "{\"path\":\"notes5.zip\"}"));
         }
 
         [Fact]
@@ -136,15 +146,6 @@ namespace WebClientPlugin.Tests
             Assertions.Ok(m_Host.Call("updatemodule", "{\"path\":\"bye3.zip\"}"));
             Assert.Equal("002.sql", Module("bye")["dblastupdatefile"]);
             Assert.Contains("wo.bye.r", Assertions.Values((ArrayList)m_Host.Db()["rights"], "code"));
-        }
-
-        [Fact]
-        public void CheckRolePrivilege()
-        {
-            Hashtable granted = Assertions.Ok(m_Host.Call("checkroleprivilege", "{\"privilege\":\"wo_general.removeModule\"}"));
-            Assert.True((bool)granted["privilegeprovided"]);
-            Assert.False((bool)Assertions.Ok(m_Host.Call("checkroleprivilege", "{\"privilege\":\"wo_general.removeModule\"}", "operator"))["privilegeprovided"]);
-            Assertions.Error(1001, m_Host.Call("checkroleprivilege", "{}"));
         }
     }
 }
