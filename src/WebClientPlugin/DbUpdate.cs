@@ -1236,7 +1236,7 @@ begin
 		Declare @sql nvarchar(4000)
 		Set @sql = N'
 	    if exists (Select * FROM Master..sysdatabases where name = ''' + REPLACE(@dbname, '''', '''''') + ''')
-		    ALTER DATABASE [lanvaria] SET TRUSTWORTHY ON;
+		    ALTER DATABASE ' + QUOTENAME(@dbname) + ' SET TRUSTWORTHY ON;
         '
         
         EXEC sp_executesql @sql
@@ -1512,7 +1512,7 @@ END
 +'
 AS 
 BEGIN
-    EXEC [lanvaria].[dbo].[A_UserNotifyLog_SetShownById] @id = @id,	@wasshown = 1
+    EXEC [lanvaria].[dbo].[A_UserNotifyLog_SetShownById] @id = @id,	@wasshown = @wasshown
 END
 '
 EXEC sp_executesql @SQL_text1
@@ -1536,7 +1536,7 @@ END
 AS 
 BEGIN
     UPDATE [lanvaria].[dbo].A_CallBackOrders
-      SET Viewed = 1
+      SET Viewed = @wasshown
     WHERE IdConn = @id
 END
 '

@@ -331,7 +331,7 @@ namespace WebClientPlugin
                             return R;
                         }
 
-                        string filename = RHT_Link.Split('/')[RHT_Link.Split('/').Length - 1];
+                        string filename = RHT_Link.Split('?')[0].Split('/')[RHT_Link.Split('?')[0].Split('/').Length - 1];
 
                         if( mmMdl.version == RHT_Version )
                         {
@@ -393,7 +393,7 @@ namespace WebClientPlugin
                             dldUrlFile += "?x=1";
                         dldUrlFile += string.Format("&lanvariaVersion={0}&lanvariaSerial={1}", Crypt.FromUrlEncodeUTF8(m_LanvariaVersion), m_LanvariaRegSerial);
                         wo = null;
-                        wr = internal_MakeWebRequest(dldUrlFile, 20000, System.Text.Encoding.Default, out wo);
+                        wr = internal_MakeWebRequest(dldUrlFile, 20000, m_BinaryEncoding, out wo);
                         if( wr == EWebResult.TimeoutEvent )
                         {
                             R["result"] = 0;
@@ -434,7 +434,7 @@ namespace WebClientPlugin
                             return R;
                         }
 
-                        byte[] bFileRaw = System.Text.Encoding.Default.GetBytes(wo.ResponseContent);
+                        byte[] bFileRaw = m_BinaryEncoding.GetBytes(wo.ResponseContent);
 
                         if( !string.IsNullOrEmpty(RHT_MD5) )
                         {
@@ -972,7 +972,7 @@ namespace WebClientPlugin
                                                 strSQL = "";
                                             }
                                         
-                                            if( currentCommand.IndexOf("[lanvaria") >= 0 ) 
+                                            if( currentCommand.IndexOf("[") >= 0 ) 
                                             {
                                                 if( currentCommand.IndexOf("[lanvaria]") >= 0 )
                                                     currentCommand = currentCommand.Replace("[lanvaria]", string.Format("[{0}]", strDbNameMain));
@@ -982,7 +982,7 @@ namespace WebClientPlugin
                                                     currentCommand = currentCommand.Replace("[oktellsettings]", string.Format("[{0}]", strDbNameSettings));
                                             }
     
-                                            if( currentCommand.IndexOf("[$_lanvaria") >= 0 ) 
+                                            if( currentCommand.IndexOf("[$_") >= 0 ) 
                                             {
                                                 if( currentCommand.IndexOf("[$_lanvaria]") >= 0 )
                                                     currentCommand = currentCommand.Replace("[$_lanvaria]", string.Format("[{0}]", strDbNameMain));
@@ -1045,8 +1045,8 @@ exec dbo.WO_InstalledModules_Update
                                 string optFullCode = string.Format("wo.{0}.{1}", moduleid, optKey);
                                 Hashtable optHT = optDictEnum.Value as Hashtable;
                                 bool optUseProject = Utils.IsNullBool(optHT["inProject"], false);
-                                IList optList = optHT["privileges"] as IList;
-                                IList optListDefaults = optHT["defaultPrivileges"] as IList;
+                                IList optList = optHT["privileges"] as IList ?? new ArrayList();
+                                IList optListDefaults = optHT["defaultPrivileges"] as IList ?? new ArrayList();
             
                                 strSQL = string.Format(
     @"

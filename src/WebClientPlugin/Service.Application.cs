@@ -135,10 +135,10 @@ namespace WebClientPlugin {
             if (error != null) return error;
             url = m_ServiceDomain.TrimEnd('/') + "/" + packageLink.TrimStart('/');
             url += (url.IndexOf("?") < 0 ? "?x=1" : "") + lanvariaQuery;
-            error = internal_WebError(internal_MakeWebRequest(url, 20000, Encoding.Default, out waitObject), waitObject, "downloading application");
+            error = internal_WebError(internal_MakeWebRequest(url, 20000, m_BinaryEncoding, out waitObject), waitObject, "downloading application");
             if (error != null) return error;
             if (string.IsNullOrWhiteSpace(waitObject.ResponseContent)) return internal_Error(1025, "download response error");
-            byte[] content = Encoding.Default.GetBytes(waitObject.ResponseContent);
+            byte[] content = m_BinaryEncoding.GetBytes(waitObject.ResponseContent);
             if (!string.IsNullOrEmpty(packageHash) && !packageHash.Equals(Crypt.GetMD5(content), StringComparison.OrdinalIgnoreCase)) {
                 return internal_Error(1033, "invalid content hashcode");
             }

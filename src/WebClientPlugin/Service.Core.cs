@@ -21,6 +21,8 @@ namespace WebClientPlugin {
         static object m_Lock = new object();
         static int m_UpdateAppCounter;
         static int m_UpdateModuleCounter;
+        // Latin-1 maps each byte to one char and back, so a downloaded package passes through text unchanged.
+        static readonly Encoding m_BinaryEncoding = Encoding.GetEncoding("iso-8859-1");
 
         /// <summary>A new plug-in instance asks the server again for the values kept here.</summary>
         public static void Init(GeneralClass plugin) {

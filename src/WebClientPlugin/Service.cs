@@ -161,7 +161,7 @@ namespace WebClientPlugin {
                         if (IsPathInside(wPath, wwwWorkDir) && File.Exists(wPath)) {
                             zipPath = wPath;
                         }
-                        if (File.Exists(path)) {
+                        if (File.Exists(path) && (IsPathInside(Path.GetFullPath(path), wwwTempDir) || IsPathInside(Path.GetFullPath(path), wwwWorkDir))) {
                             zipPath = path;
                         }
                         if (string.IsNullOrEmpty(zipPath)) {
@@ -269,7 +269,7 @@ namespace WebClientPlugin {
                             ret["errormsg"] = "invalid module metadata";
                             return ret;
                         }
-                        string[] linkParts = packageLink.Split('/');
+                        string[] linkParts = packageLink.Split('?')[0].Split('/');
                         string fileName = linkParts[linkParts.Length - 1];
                         zipPath = Path.Combine(tempPath, fileName);
                         try {
@@ -287,7 +287,7 @@ namespace WebClientPlugin {
                         }
                         url += string.Format("&lanvariaVersion={0}&lanvariaSerial={1}", Crypt.FromUrlEncodeUTF8(m_LanvariaVersion), m_LanvariaRegSerial);
                         waitObject = null;
-                        webResult = internal_MakeWebRequest(url, 20000, Encoding.Default, out waitObject);
+                        webResult = internal_MakeWebRequest(url, 20000, m_BinaryEncoding, out waitObject);
                         switch (webResult) {
                             case EWebResult.TimeoutEvent:
                                 ret["result"] = (int)0;
@@ -322,7 +322,7 @@ namespace WebClientPlugin {
                             ret["errormsg"] = "download response error";
                             return ret;
                         }
-                        byte[] content = Encoding.Default.GetBytes(waitObject.ResponseContent);
+                        byte[] content = m_BinaryEncoding.GetBytes(waitObject.ResponseContent);
                         if (!string.IsNullOrEmpty(packageHash)) {
                             string contentHash = Crypt.GetMD5(content);
                             if (!packageHash.ToUpper().Equals(contentHash.ToUpper())) {
@@ -633,7 +633,7 @@ namespace WebClientPlugin {
                                                 script = "";
                                             }
                                             // подставляем имена баз
-                                            if (batch.IndexOf("[lanvaria") >= 0) {
+                                            if (batch.IndexOf("[") >= 0) {
                                                 if (batch.IndexOf("[lanvaria]") >= 0) {
                                                     batch = batch.Replace("[lanvaria]", string.Format("[{0}]", lanvariaDBName));
                                                 }
@@ -644,7 +644,7 @@ namespace WebClientPlugin {
                                                     batch = batch.Replace("[oktellsettings]", string.Format("[{0}]", lanvariaDBNameSettings));
                                                 }
                                             }
-                                            if (batch.IndexOf("[$_lanvaria") >= 0) {
+                                            if (batch.IndexOf("[$_") >= 0) {
                                                 if (batch.IndexOf("[$_lanvaria]") >= 0) {
                                                     batch = batch.Replace("[$_lanvaria]", string.Format("[{0}]", lanvariaDBName));
                                                 }
@@ -689,8 +689,8 @@ namespace WebClientPlugin {
                             string objectCodeFull = string.Format("wo.{0}.{1}", moduleId, objectCode);
                             Hashtable objectInfo = objectEntry.Value as Hashtable;
                             bool inProject = Utils.IsNullBool(objectInfo["inProject"], false);
-                            IList objectPrivilegeList = objectInfo["privileges"] as IList;
-                            IList defaultPrivilegeList = objectInfo["defaultPrivileges"] as IList;
+                            IList objectPrivilegeList = objectInfo["privileges"] as IList ?? new ArrayList();
+                            IList defaultPrivilegeList = objectInfo["defaultPrivileges"] as IList ?? new ArrayList();
                             sqlText = string.Format("\r\nexec WO_InstalledModules_ObjectTypes_AddUpdate \r\n    @modulecode = '{0}', \r\n    @objectcode = '{1}',\r\n    @objectcodefull = '{2}',\r\n    @useproject = {3}\r\n",
                                 GetDbStr(moduleId), GetDbStr(objectCode), GetDbStr(objectCodeFull), inProject);
                             recordset = null;

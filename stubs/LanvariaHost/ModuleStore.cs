@@ -86,7 +86,7 @@ namespace LanvariaHost
                     SendFile(response, Path.Combine(m_Folder, "application"), path.Substring("/packages/application/".Length));
                 else if (get && path.StartsWith("/packages/"))
                     SendFile(response, m_Folder, path.Substring("/packages/".Length));
-                else if (get && path == "/test/redirect")
+                else if (path == "/test/redirect")
                 {
                     response.RedirectLocation = request.QueryString["to"];
                     Send(response, 302, "text/plain", new byte[0]);

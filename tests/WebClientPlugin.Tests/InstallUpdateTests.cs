@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using lanvaria.Objects;
@@ -11,6 +12,8 @@ namespace WebClientPlugin.Tests
     public class InstallUpdateTests : IDisposable
     {
         const string Simple = "{\"id\":\"ID\",\"version\":\"VERSION\",\"wwwDir\":\"www\"}";
+        // object types without default privileges or without any privileges
+        const string Sparse = ",\"objectPrivileges\":{\"note\":{\"privileges\":[{\"code\":\"read\"}]},\"tag\":{}}";
         readonly TestHost m_Host = new TestHost();
 
         public void Dispose()
@@ -68,8 +71,8 @@ namespace WebClientPlugin.Tests
         public void InstallFromFilesUnderTempOrWorkOrByFullPath()
         {
             TestHost.Zip(Path.Combine(m_Host.Temp, "in", "a.zip"), Manifest("a"), "1.0.0", "www/a.txt", "a");
-            TestHost.Zip(Path.Combine(m_Host.Work, "b.zip"), Manifest("b"), "1.0.0", "www/b.txt", "b");
-            string full = TestHost.Zip(Path.Combine(m_Host.Dir, "elsewhere", "c.zip"), Manifest("c"), "1.0.0", "www/c.txt", "c");
+            TestHost.Zip(Path.Combine(m_Host.Work, "b.zip"), Manifest("b", Sparse), "1.0.0", "www/b.txt", "b");
+            string full = TestHost.Zip(Path.Combine(m_Host.Work, "full", "c.zip"), Manifest("c"), "1.0.0", "www/c.txt", "c");
             Assertions.Ok(m_Host.Call("installmodule", "{\"path\":\"in/a.zip\"}"));
             Assertions.Ok(m_Host.Call("installmodule", "{\"path\":\"b.zip\"}"));
             Assertions.Ok(m_Host.Call("installmodule", ParserJSON.GetString(new Hashtable { { "path", full } })));
@@ -83,6 +86,7 @@ namespace WebClientPlugin.Tests
         {
             File.WriteAllText(Path.Combine(m_Host.Dir, "outside.zip"), "");
             Assertions.Error(1011, m_Host.Call("installmodule", "{\"path\":\"../outside.zip\"}"));
+            Assertions.Error(1011, m_Host.Call("installmodule", ParserJSON.GetString(new Hashtable { { "path", Path.Combine(m_Host.Dir, "outside.zip") } })));
             Directory.CreateDirectory(m_Host.Temp);
             File.WriteAllText(Path.Combine(m_Host.Temp, "bad.zip"), "not a zip");
             Assertions.Error(1013, m_Host.Call("installmodule", "{\"path\":\"bad.zip\"}"));
@@ -122,12 +126,32 @@ namespace WebClientPlugin.Tests
             // a package without sqlDir is recorded too: its new version, then the same again and an older one
             TestHost.Zip(Path.Combine(m_Host.Temp, "notes5.zip"), Manifest("notes"), "0.5.0", "www/notes.txt", "5");
             Assertions.Ok(m_Host.Call("installmodule", "{\"path\":\"notes5.zip\"}"));
-            TestHost.Zip(Path.Combine(m_Host.Work, "notes6.zip"), Manifest("notes"), "0.6.0", "www/notes.txt", "6");
+            TestHost.Zip(Path.Combine(m_Host.Work, "notes6.zip"), Manifest("notes", Sparse), "0.6.0", "www/notes.txt", "6");
             Assertions.Ok(m_Host.Call("updatemodule", "{\"moduleid\":\"notes\",\"path\":\"notes6.zip\"}"));
             Hashtable notes = Assertions.List(m_Host.Call("getinstalledmodules", "{}"), "modules").Cast<Hashtable>().Single(m => (string)m["code"] == "notes");
             Assert.Equal("0.6.0", notes["version"]);
             Assertions.Error(1008, m_Host.Call("updatemodule", "{\"moduleid\":\"notes\",\"path\":\"notes6.zip\"}"));
             Assertions.Error(1009, m_Host.Call("installmodule", "{\"path\":\"notes5.zip\"}"));
+        }
+
+        [Fact]
+        public void InstallFromTheStoreKeepsThePackagesBytesInAnyLocale()
+        {
+            m_Host.StoreModule("1.0.0");
+            ProcessStartInfo start = new ProcessStartInfo("mono", string.Format("\"{0}\" --data \"{1}\"", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LanvariaHost.exe"), m_Host.Dir));
+            start.UseShellExecute = false;
+            start.RedirectStandardInput = true;
+            start.RedirectStandardOutput = true;
+            start.EnvironmentVariables["LC_ALL"] = "C.UTF-8";
+            using (Process host = Process.Start(start))
+            {
+                host.StandardInput.WriteLine("--user admin installmodule {\"moduleid\":\"hello\",\"appversion\":\"3.0.0\"}");
+                host.StandardInput.Close();
+                string output = host.StandardOutput.ReadToEnd();
+                host.WaitForExit();
+                Assert.Contains("\"result\": 1", output);
+            }
+            Assert.Equal("1.0.0", Module("hello")["ver"]);
         }
 
         [Fact]

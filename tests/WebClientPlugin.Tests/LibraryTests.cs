@@ -41,8 +41,8 @@ namespace WebClientPlugin.Tests
                 byte[] bytes = new byte[256];
                 for (int i = 0; i < bytes.Length; i++) bytes[i] = (byte)i;
                 System.IO.File.WriteAllBytes(System.IO.Path.Combine(host.StoreDir, "all.zip"), bytes);
-                Assert.Equal(EWebResult.Success, Service.internal_MakeWebRequest(host.Store.Url + "/packages/all.zip", 5000, Encoding.Default, out wait));
-                Assert.Equal(bytes, Encoding.Default.GetBytes(wait.ResponseContent));
+                Assert.Equal(EWebResult.Success, Service.internal_MakeWebRequest(host.Store.Url + "/packages/all.zip", 5000, Encoding.GetEncoding("iso-8859-1"), out wait));
+                Assert.Equal(bytes, Encoding.GetEncoding("iso-8859-1").GetBytes(wait.ResponseContent));
             }
         }
 
@@ -54,25 +54,30 @@ namespace WebClientPlugin.Tests
                 Hashtable post = Request(host.Store.Url + "/test/echo", "POST", "a=1&b=Привет", null);
                 Assert.Equal("a=1&b=Привет", Crypt.FromB64((string)post["responsecontent"]));
 
-                Hashtable set = Request(host.Store.Url + "/test/cookie?name=sid&value=abc", "GET", null, null);
+                Hashtable set = Request(host.Store.Url + "/test/cookie?name=sid&value=YWJj=", "GET", null, null);
                 Assert.Equal(0, set["resultcode"]);
-                Hashtable echo = Request(host.Store.Url + "/test/redirect?to=/test/echo-cookies", "GET", null, (Hashtable)set["cookies"]);
+                Hashtable echo = Request(host.Store.Url + "/test/redirect?to=/test/echo-cookies", "GET", null, (Hashtable)set["cookies"], "extra=ZGVm=");
                 Assert.Equal(0, echo["resultcode"]);
                 string cookies = Crypt.FromB64((string)echo["responsecontent"]);
-                Assert.Contains("sid=abc", cookies);
+                Assert.Contains("sid=YWJj=", cookies);
+                Assert.Contains("extra=ZGVm=", cookies);
                 Assert.Contains("LanvariaRegistrationCode=TEST", cookies);
                 // cookies belong to the domain that set them
                 Hashtable other = new Hashtable { { "http://localhost:1", ((Hashtable)set["cookies"])[host.Store.Url] } };
-                Assert.DoesNotContain("sid=abc", Crypt.FromB64((string)Request(host.Store.Url + "/test/echo-cookies", "GET", null, other)["responsecontent"]));
+                Assert.DoesNotContain("sid=", Crypt.FromB64((string)Request(host.Store.Url + "/test/echo-cookies", "GET", null, other)["responsecontent"]));
+                // a query value that is already encoded is sent as it is
+                Assert.Equal(0, Request(host.Store.Url + "/test/redirect?to=%2Ftest%2Fecho-cookies", "GET", null, null)["resultcode"]);
+                // a POST answered with 302 goes on with GET
+                Assert.Equal(0, Request(host.Store.Url + "/test/redirect?to=/test/echo-cookies", "POST", "a=1", null)["resultcode"]);
             }
         }
 
-        static Hashtable Request(string url, string method, string content, Hashtable cookies)
+        static Hashtable Request(string url, string method, string content, Hashtable cookies, string additionalCookies = null)
         {
             Hashtable result = null;
             ManualResetEvent done = new ManualResetEvent(false);
             Hashtable data = new Hashtable { { "id", Guid.NewGuid() }, { "url", url }, { "method", method }, { "requestcontent", content },
-                { "cookies", cookies }, { "regserial", "TEST" }, { "timeoutms", 5000 }, { "waittype", 2 } };
+                { "cookies", cookies }, { "additionalcookies", additionalCookies }, { "regserial", "TEST" }, { "timeoutms", 5000 }, { "waittype", 2 } };
             new CWebRequest().Start(data, r => { result = r; done.Set(); });
             Assert.True(done.WaitOne(10000));
             return result;

@@ -314,7 +314,7 @@ namespace lanvaria.Tcp
                         pos = frag.IndexOf("=");
                         addr += frag.Substring(0, pos + 1);
                         string param = frag.Remove(0, pos + 1);
-                        addr += lanvaria.Objects.Crypt.ToUrlEncodeUTF8(param);
+                        addr += lanvaria.Objects.Crypt.ToUrlEncodeUTF8(lanvaria.Objects.Crypt.FromUrlEncodeUTF8(param));
                     }
                 }
                 if (String.IsNullOrEmpty(addr)) { m_ScriptLog.Add("URL is empty"); m_ShouldReturn = true; return; }
@@ -458,7 +458,7 @@ namespace lanvaria.Tcp
                                 var c_value = "";
                                 if (c_frags.Length > 0)
                                 {
-                                    var c_item = c_frags[0].Split('=');
+                                    var c_item = c_frags[0].Split(new[] { '=' }, 2);
                                     c_name = c_item[0];
                                     if (c_item.Length > 1) c_value = c_item[1];
                                 }
@@ -535,7 +535,7 @@ namespace lanvaria.Tcp
                                 string frag = fragi.Trim(new[] { ' ', '\t', '\r', '\n', ';', ',' });
                                 if (frag == "") continue;
                                 if (frag.IndexOf("=") < 0) continue;
-                                var frags = frag.Split(new[] { '=' });
+                                var frags = frag.Split(new[] { '=' }, 2);
                                 string name1 = frags[0];
                                 string value1 = frags[1];
                                 if (cookiesREGset.Contains(name1)) continue;
@@ -906,6 +906,8 @@ namespace lanvaria.Tcp
                                 m_RedirectAddress = backup_path + redir;
                             }
                         }
+                        //after a 302 or 303 the new address is asked for with GET, without the request body
+                        if ((response.StatusCode == HttpStatusCode.Found || response.StatusCode == HttpStatusCode.SeeOther) && request.Method != "HEAD") m_Data["method"] = "GET";
                         CloseObjects(m_CR, false);
                         m_CR = null;
                         Generate_Restart();
