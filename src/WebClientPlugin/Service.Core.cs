@@ -225,13 +225,13 @@ namespace WebClientPlugin {
 
         static Hashtable internal_Ok() {
             Hashtable ret = internal_Error(0, "");
-            ret["result"] = (int)1;
+            ret["result"] = 1;
             return ret;
         }
 
         static Hashtable internal_Error(int error, string errormsg) {
             Hashtable ret = new Hashtable();
-            ret["result"] = (int)0;
+            ret["result"] = 0;
             ret["error"] = error;
             ret["errormsg"] = errormsg;
             return ret;

@@ -14,14 +14,14 @@ namespace WebClientPlugin {
     partial class Service {
         public static Hashtable InstallModule(Hashtable data) {
             Hashtable ret = new Hashtable();
-            ret["result"] = (int)1;
+            ret["result"] = 1;
             ret["error"] = (uint)0;
             ret["errormsg"] = "";
             string path = Utils.IsNullString(data["path"], "").Replace("/", "\\");
             string moduleId = Utils.IsNullString(data["moduleid"], "");
             if (string.IsNullOrWhiteSpace(moduleId) && string.IsNullOrEmpty(path)) {
-                ret["result"] = (int)0;
-                ret["error"] = (int)1001;
+                ret["result"] = 0;
+                ret["error"] = 1001;
                 ret["errormsg"] = "invalid parameters";
                 return ret;
             }
@@ -32,16 +32,16 @@ namespace WebClientPlugin {
                 m_LanvariaVersion = Utils.IsNullString(QueryToServer.GetVersion(), "");
             }
             if (String.IsNullOrEmpty(m_LanvariaVersion)) {
-                ret["result"] = (int)0;
-                ret["error"] = (int)1002;
+                ret["result"] = 0;
+                ret["error"] = 1002;
                 ret["errormsg"] = "version error";
                 return ret;
             }
             string appVersion = Utils.IsNullString(data["appversion"], "");
             string thisDllVersion = FileOperator.GetFileVersion(Assembly.GetExecutingAssembly().Location);
             if (string.IsNullOrWhiteSpace(appVersion) && string.IsNullOrEmpty(path)) {
-                ret["result"] = (int)0;
-                ret["error"] = (int)1003;
+                ret["result"] = 0;
+                ret["error"] = 1003;
                 ret["errormsg"] = "version error";
                 return ret;
             }
@@ -50,8 +50,8 @@ namespace WebClientPlugin {
                 m_LanvariaRegSerial = Utils.IsNullString(QueryToServer.GetSerial(), "");
             }
             if (String.IsNullOrEmpty(m_LanvariaRegSerial)) {
-                ret["result"] = (int)0;
-                ret["error"] = (int)1039;
+                ret["result"] = 0;
+                ret["error"] = 1039;
                 ret["errormsg"] = "registration error";
                 return ret;
             }
@@ -67,14 +67,14 @@ namespace WebClientPlugin {
                 dataCheckPrivilege["privilege"] = "wo_general.installModule";
                 Hashtable checkPrivilegeInfo = CheckRolePrivilege(dataCheckPrivilege);
                 if (!Utils.IsNullBool(checkPrivilegeInfo["result"], false)) {
-                    ret["result"] = (int)0;
-                    ret["error"] = (int)1106;
+                    ret["result"] = 0;
+                    ret["error"] = 1106;
                     ret["errormsg"] = "check privilege error";
                     return ret;
                 }
                 if (!Utils.IsNullBool(checkPrivilegeInfo["privilegeprovided"], false)) {
-                    ret["result"] = (int)0;
-                    ret["error"] = (int)1014;
+                    ret["result"] = 0;
+                    ret["error"] = 1014;
                     ret["errormsg"] = "installModule privilege not provided";
                     return ret;
                 }
@@ -91,8 +91,8 @@ namespace WebClientPlugin {
                     System.Threading.Monitor.Enter((m_ModuleBusyFlags.SyncRoot), ref lockWasTaken);
                     bool isModuleBusy = Utils.IsNullBool(m_ModuleBusyFlags[moduleId], false);
                     if (isModuleBusy) {
-                        ret["result"] = (int)0;
-                        ret["error"] = (int)1037;
+                        ret["result"] = 0;
+                        ret["error"] = 1037;
                         ret["errormsg"] = "module is currently under operation";
                         return ret;
                     } else {
@@ -108,8 +108,8 @@ namespace WebClientPlugin {
                     // проверим, что поставщик не обрабатывается в данный момент
                     System.Threading.Monitor.Enter((m_Lock), ref isBusyAppLockTake);
                     if (m_UpdateAppCounter > 0) {
-                        ret["result"] = (int)0;
-                        ret["error"] = (int)1038;
+                        ret["result"] = 0;
+                        ret["error"] = 1038;
                         ret["errormsg"] = "application is currently under update operation";
                         return ret;
                     } else {
@@ -122,8 +122,8 @@ namespace WebClientPlugin {
                 // запрашиваем пути через плагин
                 Hashtable qPath = QueryToServer.GetPath();
                 if (qPath == null || qPath.Count == 0) {
-                    ret["result"] = (int)0;
-                    ret["error"] = (int)1010;
+                    ret["result"] = 0;
+                    ret["error"] = 1010;
                     ret["errormsg"] = "plugin query error";
                     return ret;
                 }
@@ -131,8 +131,8 @@ namespace WebClientPlugin {
                 string wwwDir = Utils.IsNullString(qPath["www"], "");
                 string wwwWorkDir = Utils.IsNullString(qPath["work"], "");
                 if (string.IsNullOrWhiteSpace(wwwTempDir) || string.IsNullOrWhiteSpace(wwwDir)) {
-                    ret["result"] = (int)0;
-                    ret["error"] = (int)1010;
+                    ret["result"] = 0;
+                    ret["error"] = 1010;
                     ret["errormsg"] = "plugin query error";
                     return ret;
                 }
@@ -165,8 +165,8 @@ namespace WebClientPlugin {
                             zipPath = path;
                         }
                         if (string.IsNullOrEmpty(zipPath)) {
-                            ret["result"] = (int)0;
-                            ret["error"] = (int)1011;
+                            ret["result"] = 0;
+                            ret["error"] = 1011;
                             ret["errormsg"] = "archive not found";
                             return ret;
                         }
@@ -178,14 +178,14 @@ namespace WebClientPlugin {
                             dataCheckFilePrivilege["privilege"] = "wo_general.installFromFile";
                             Hashtable checkFilePrivilegeInfo = CheckRolePrivilege(dataCheckFilePrivilege);
                             if (!Utils.IsNullBool(checkFilePrivilegeInfo["result"], false)) {
-                                ret["result"] = (int)0;
-                                ret["error"] = (int)1106;
+                                ret["result"] = 0;
+                                ret["error"] = 1106;
                                 ret["errormsg"] = "check privilege error";
                                 return ret;
                             }
                             if (!Utils.IsNullBool(checkFilePrivilegeInfo["privilegeprovided"], false)) {
-                                ret["result"] = (int)0;
-                                ret["error"] = (int)1014;
+                                ret["result"] = 0;
+                                ret["error"] = 1014;
                                 ret["errormsg"] = "installFromFile privilege not provided";
                                 return ret;
                             }
@@ -195,13 +195,13 @@ namespace WebClientPlugin {
                         EDbModuleExistsResult existsResult = internal_CheckModuleExistsDB(moduleId);
                         switch (existsResult) {
                             case EDbModuleExistsResult.ErrorQuery:
-                                ret["result"] = (int)0;
-                                ret["error"] = (int)1118;
+                                ret["result"] = 0;
+                                ret["error"] = 1118;
                                 ret["errormsg"] = "db error";
                                 return ret;
                             case EDbModuleExistsResult.Exists:
-                                ret["result"] = (int)0;
-                                ret["error"] = (int)1007;
+                                ret["result"] = 0;
+                                ret["error"] = 1007;
                                 ret["errormsg"] = "module already installed";
                                 return ret;
                         }
@@ -212,35 +212,35 @@ namespace WebClientPlugin {
                         EWebResult webResult = internal_MakeWebRequest(url, 20000, Encoding.UTF8, out waitObject);
                         switch (webResult) {
                             case EWebResult.TimeoutEvent:
-                                ret["result"] = (int)0;
-                                ret["error"] = (int)1022;
+                                ret["result"] = 0;
+                                ret["error"] = 1022;
                                 ret["errormsg"] = "http timeout wait response";
                                 return ret;
                             case EWebResult.HttpUndefined:
-                                ret["result"] = (int)0;
-                                ret["error"] = (int)1023;
+                                ret["result"] = 0;
+                                ret["error"] = 1023;
                                 ret["errormsg"] = "http request error detecting module";
                                 return ret;
                             case EWebResult.HttpTimeout:
-                                ret["result"] = (int)0;
-                                ret["error"] = (int)1024;
+                                ret["result"] = 0;
+                                ret["error"] = 1024;
                                 ret["errormsg"] = "http timeout detecting module";
                                 return ret;
                             case EWebResult.HttpError:
-                                ret["result"] = (int)0;
-                                ret["error"] = (int)1023;
+                                ret["result"] = 0;
+                                ret["error"] = 1023;
                                 ret["errormsg"] = string.Format("http response error detecting module: {0}", waitObject.ResponseErrorCode);
                                 return ret;
                         }
                         if (waitObject == null) {
-                            ret["result"] = (int)0;
-                            ret["error"] = (int)1022;
+                            ret["result"] = 0;
+                            ret["error"] = 1022;
                             ret["errormsg"] = "web request function error";
                             return ret;
                         }
                         if (string.IsNullOrWhiteSpace(waitObject.ResponseContent)) {
-                            ret["result"] = (int)0;
-                            ret["error"] = (int)1025;
+                            ret["result"] = 0;
+                            ret["error"] = 1025;
                             ret["errormsg"] = "appropriate module not found";
                             return ret;
                         }
@@ -249,14 +249,14 @@ namespace WebClientPlugin {
                             object parsed = ParserJSON.Parse(waitObject.ResponseContent);
                             packageInfo = parsed as Hashtable;
                         } catch (Exception) {
-                            ret["result"] = (int)0;
-                            ret["error"] = (int)1026;
+                            ret["result"] = 0;
+                            ret["error"] = 1026;
                             ret["errormsg"] = "invalid response content";
                             return ret;
                         }
                         if (packageInfo == null) {
-                            ret["result"] = (int)0;
-                            ret["error"] = (int)1027;
+                            ret["result"] = 0;
+                            ret["error"] = 1027;
                             ret["errormsg"] = "invalid response content";
                             return ret;
                         }
@@ -264,8 +264,8 @@ namespace WebClientPlugin {
                         string packageVersion = Utils.IsNullString(packageInfo["version"], "");
                         string packageHash = Utils.IsNullString(packageInfo["md5"], "");
                         if (string.IsNullOrWhiteSpace(packageLink) || string.IsNullOrWhiteSpace(packageVersion)) {
-                            ret["result"] = (int)0;
-                            ret["error"] = (int)1028;
+                            ret["result"] = 0;
+                            ret["error"] = 1028;
                             ret["errormsg"] = "invalid module metadata";
                             return ret;
                         }
@@ -275,8 +275,8 @@ namespace WebClientPlugin {
                         try {
                             Directory.CreateDirectory(tempPath);
                         } catch (Exception ex) {
-                            ret["result"] = (int)0;
-                            ret["error"] = (int)1012;
+                            ret["result"] = 0;
+                            ret["error"] = 1012;
                             ret["errormsg"] = string.Format("file access error: {0}", ex.Message);
                             return ret;
                         }
@@ -290,35 +290,35 @@ namespace WebClientPlugin {
                         webResult = internal_MakeWebRequest(url, 20000, m_BinaryEncoding, out waitObject);
                         switch (webResult) {
                             case EWebResult.TimeoutEvent:
-                                ret["result"] = (int)0;
-                                ret["error"] = (int)1022;
+                                ret["result"] = 0;
+                                ret["error"] = 1022;
                                 ret["errormsg"] = "http timeout wait response";
                                 return ret;
                             case EWebResult.HttpUndefined:
-                                ret["result"] = (int)0;
-                                ret["error"] = (int)1023;
+                                ret["result"] = 0;
+                                ret["error"] = 1023;
                                 ret["errormsg"] = "http request error downloading module";
                                 return ret;
                             case EWebResult.HttpTimeout:
-                                ret["result"] = (int)0;
-                                ret["error"] = (int)1024;
+                                ret["result"] = 0;
+                                ret["error"] = 1024;
                                 ret["errormsg"] = "http timeout downloading module";
                                 return ret;
                             case EWebResult.HttpError:
-                                ret["result"] = (int)0;
-                                ret["error"] = (int)1023;
+                                ret["result"] = 0;
+                                ret["error"] = 1023;
                                 ret["errormsg"] = string.Format("http response error downloading module: {0}", waitObject.ResponseErrorCode);
                                 return ret;
                         }
                         if (waitObject == null) {
-                            ret["result"] = (int)0;
-                            ret["error"] = (int)1022;
+                            ret["result"] = 0;
+                            ret["error"] = 1022;
                             ret["errormsg"] = "web request function error";
                             return ret;
                         }
                         if (string.IsNullOrWhiteSpace(waitObject.ResponseContent)) {
-                            ret["result"] = (int)0;
-                            ret["error"] = (int)1025;
+                            ret["result"] = 0;
+                            ret["error"] = 1025;
                             ret["errormsg"] = "download response error";
                             return ret;
                         }
@@ -326,8 +326,8 @@ namespace WebClientPlugin {
                         if (!string.IsNullOrEmpty(packageHash)) {
                             string contentHash = Crypt.GetMD5(content);
                             if (!packageHash.ToUpper().Equals(contentHash.ToUpper())) {
-                                ret["result"] = (int)0;
-                                ret["error"] = (int)1033;
+                                ret["result"] = 0;
+                                ret["error"] = 1033;
                                 ret["errormsg"] = "invalid content hashcode";
                                 return ret;
                             }
@@ -335,8 +335,8 @@ namespace WebClientPlugin {
                         try {
                             FileOperator.WriteBinaryFile(zipPath, content);
                         } catch (Exception ex) {
-                            ret["result"] = (int)0;
-                            ret["error"] = (int)1012;
+                            ret["result"] = 0;
+                            ret["error"] = 1012;
                             ret["errormsg"] = string.Format("file access error: {0}", ex.Message);
                             return ret;
                         }
@@ -346,16 +346,16 @@ namespace WebClientPlugin {
                     try {
                         ZipLib.UnZip(zipPath, filesPath);
                     } catch {
-                        ret["result"] = (int)0;
-                        ret["error"] = (int)1013;
+                        ret["result"] = 0;
+                        ret["error"] = 1013;
                         ret["errormsg"] = "invalid zip format";
                         return ret;
                     }
                     // читаем манифест
                     string manifestPath = Path.Combine(filesPath, "manifest.json");
                     if (!File.Exists(manifestPath)) {
-                        ret["result"] = (int)0;
-                        ret["error"] = (int)1029;
+                        ret["result"] = 0;
+                        ret["error"] = 1029;
                         ret["errormsg"] = "manifest not found";
                         return ret;
                     }
@@ -365,14 +365,14 @@ namespace WebClientPlugin {
                         object parsedManifest = ParserJSON.Parse(manifestText);
                         manifest = parsedManifest as Hashtable;
                     } catch {
-                        ret["result"] = (int)0;
-                        ret["error"] = (int)1030;
+                        ret["result"] = 0;
+                        ret["error"] = 1030;
                         ret["errormsg"] = "invalid manifest content";
                         return ret;
                     }
                     if (manifest == null) {
-                        ret["result"] = (int)0;
-                        ret["error"] = (int)1031;
+                        ret["result"] = 0;
+                        ret["error"] = 1031;
                         ret["errormsg"] = "invalid manifest content";
                         return ret;
                     }
@@ -382,8 +382,8 @@ namespace WebClientPlugin {
                         moduleId = manifestId;
                     }
                     if (string.IsNullOrWhiteSpace(moduleId) || moduleId.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || moduleId.Trim('.').Length == 0) {
-                        ret["result"] = (int)0;
-                        ret["error"] = (int)1031;
+                        ret["result"] = 0;
+                        ret["error"] = 1031;
                         ret["errormsg"] = "invalid manifest content";
                         return ret;
                     }
@@ -442,8 +442,8 @@ namespace WebClientPlugin {
                             System.Threading.Monitor.Enter((m_ModuleBusyFlags.SyncRoot), ref moduleLockTaken);
                             bool isModuleBusy = Utils.IsNullBool(m_ModuleBusyFlags[moduleId], false);
                             if (isModuleBusy) {
-                                ret["result"] = (int)0;
-                                ret["error"] = (int)1037;
+                                ret["result"] = 0;
+                                ret["error"] = 1037;
                                 ret["errormsg"] = "module is currently under operation";
                                 return ret;
                             } else {
@@ -458,8 +458,8 @@ namespace WebClientPlugin {
                     EDbModuleExistsResult moduleExistsResult = internal_CheckModuleExistsDB(moduleId);
                     switch (moduleExistsResult) {
                         case EDbModuleExistsResult.ErrorQuery:
-                            ret["result"] = (int)0;
-                            ret["error"] = (int)1118;
+                            ret["result"] = 0;
+                            ret["error"] = 1118;
                             ret["errormsg"] = "db error";
                             return ret;
                         case EDbModuleExistsResult.Exists:
@@ -467,8 +467,8 @@ namespace WebClientPlugin {
                                 isModuleInstalledUpdate = true;
                                 isNewInstall = false;
                             } else {
-                                ret["result"] = (int)0;
-                                ret["error"] = (int)1007;
+                                ret["result"] = 0;
+                                ret["error"] = 1007;
                                 ret["errormsg"] = "module already installed";
                                 return ret;
                             }
@@ -480,15 +480,15 @@ namespace WebClientPlugin {
                     if (!isModuleInstalledUpdate) {
                         // копируем файлы модуля
                         if (string.IsNullOrWhiteSpace(manifestWwwDir)) {
-                            ret["result"] = (int)0;
-                            ret["error"] = (int)1031;
+                            ret["result"] = 0;
+                            ret["error"] = 1031;
                             ret["errormsg"] = "wwwdir not found";
                             return ret;
                         }
                         string sourceWwwPath = Path.Combine(filesPath, manifestWwwDir);
                         if (!IsPathInside(Path.GetFullPath(sourceWwwPath), filesPath)) {
-                            ret["result"] = (int)0;
-                            ret["error"] = (int)1031;
+                            ret["result"] = 0;
+                            ret["error"] = 1031;
                             ret["errormsg"] = "wwwdir not found";
                             return ret;
                         }
@@ -499,8 +499,8 @@ namespace WebClientPlugin {
                                 FileOperator.DirectoryCopy(sourceWwwPath, installPath);
                             }
                         } catch (Exception ex) {
-                            ret["result"] = (int)0;
-                            ret["error"] = (int)1012;
+                            ret["result"] = 0;
+                            ret["error"] = 1012;
                             ret["errormsg"] = string.Format("file access error: {0}", ex.Message);
                             return ret;
                         }
@@ -514,8 +514,8 @@ namespace WebClientPlugin {
                         // создаем базу данных модуля
                         if (!string.IsNullOrWhiteSpace(manifestSqlDir)) {
                             if (!IsPathInside(Path.GetFullPath(sqlPath), filesPath) || !Directory.Exists(sqlPath)) {
-                                ret["result"] = (int)0;
-                                ret["error"] = (int)1032;
+                                ret["result"] = 0;
+                                ret["error"] = 1032;
                                 ret["errormsg"] = "sqldir not found";
                                 return ret;
                             }
@@ -571,8 +571,8 @@ namespace WebClientPlugin {
                                 moduleConnectionString = connectionBuilder.ToString().TrimEnd(';');
                                 try {
                                     if (!internal_DropModuleDB(moduleId, moduleDBLogin, moduleDBPass, moduleDBName, lanvariaDBName, lanvariaDBNameCC, lanvariaDBNameSettings)) {
-                                        ret["result"] = (int)0;
-                                        ret["error"] = (int)1101;
+                                        ret["result"] = 0;
+                                        ret["error"] = 1101;
                                         ret["errormsg"] = "db remove error";
                                         return ret;
                                     }
@@ -580,8 +580,8 @@ namespace WebClientPlugin {
                                     sqlText = string.Format("\r\nexec dbo.WO_Database_ModuleCreate\r\n    @moduledbuser='{0}', \r\n    @moduledbpass='{1}', \r\n    @s_moduledbname='{2}', \r\n    @moduledbname='{3}', \r\n    @moduledbfilename='{4}',\r\n    @oktelldb='{5}', \r\n    @oktellccdb='{6}', \r\n    @oktellsettingsdb='{7}',\r\n    @moduleid='{8}'    \r\n",
                                         GetDbStr(moduleDBLogin), GetDbStr(moduleDBPass), GetDbStr(moduleDBName), GetDbStr(moduleDBName), GetDbStr(moduleDBFileName), lanvariaDBName, lanvariaDBNameCC, lanvariaDBNameSettings, GetDbStr(moduleId));
                                     if (!QueryToServer.ExecDbProcSelf(sqlText, out recordset)) {
-                                        ret["result"] = (int)0;
-                                        ret["error"] = (int)1102;
+                                        ret["result"] = 0;
+                                        ret["error"] = 1102;
                                         ret["errormsg"] = "db create error";
                                         return ret;
                                     }
@@ -656,8 +656,8 @@ namespace WebClientPlugin {
                                                 }
                                             }
                                             if (!QueryToServer.ExecDbProcOther(moduleConnectionString, batch, out recordset)) {
-                                                ret["result"] = (int)0;
-                                                ret["error"] = (int)1103;
+                                                ret["result"] = 0;
+                                                ret["error"] = 1103;
                                                 ret["errormsg"] = string.Format("db update error: '{0}'", lastUpdateFile);
                                                 return ret;
                                             }
@@ -678,8 +678,8 @@ namespace WebClientPlugin {
                             GetDbStr(moduleDBName), GetDbStr(moduleDBLogin), GetDbStr(string.IsNullOrEmpty(moduleDBPass) ? "" : EncryptPass(moduleDBPass)),
                             GetDbStr(lastUpdateFile), GetDbStr(installPath.Remove(0, wwwDir.Length).TrimStart(' ', '/', '\\')), GetDbStr(manifestText));
                         if (!QueryToServer.ExecDbProcSelf(sqlText, out recordset)) {
-                            ret["result"] = (int)0;
-                            ret["error"] = (int)1107;
+                            ret["result"] = 0;
+                            ret["error"] = 1107;
                             ret["errormsg"] = "db save module error";
                             return ret;
                         }
@@ -696,8 +696,8 @@ namespace WebClientPlugin {
                             recordset = null;
                             QueryToServer.ExecDbProcSelf(sqlText, out recordset);
                             if (recordset == null || recordset.Tables.Count == 0 || recordset.Tables[0].Columns[0].Caption.ToLower() != "id" || recordset.Tables[0].Rows.Count == 0 || recordset.Tables[0].Rows[0].IsNull(0) || !(recordset.Tables[0].Rows[0].ItemArray[0] is int)) {
-                                ret["result"] = (int)0;
-                                ret["error"] = (int)1108;
+                                ret["result"] = 0;
+                                ret["error"] = 1108;
                                 ret["errormsg"] = "db save policyobjecttype error";
                                 return ret;
                             }
@@ -735,8 +735,8 @@ namespace WebClientPlugin {
                             recordset = null;
                             QueryToServer.ExecDbProcSelf(sqlBuilder.ToString(), out recordset);
                             if (recordset == null || recordset.Tables.Count == 0 || recordset.Tables[0].Columns[0].Caption.ToLower() != "result" || recordset.Tables[0].Rows.Count == 0 || recordset.Tables[0].Rows[0].IsNull(0) || !Utils.IsNullBool(recordset.Tables[0].Rows[0].ItemArray[0], false)) {
-                                ret["result"] = (int)0;
-                                ret["error"] = (int)1109;
+                                ret["result"] = 0;
+                                ret["error"] = 1109;
                                 ret["errormsg"] = "db save objtype privileges error";
                                 return ret;
                             }
@@ -766,8 +766,8 @@ namespace WebClientPlugin {
                             recordset = null;
                             QueryToServer.ExecDbProcSelf(sqlBuilder.ToString(), out recordset);
                             if (recordset == null || recordset.Tables.Count == 0 || recordset.Tables[0].Columns[0].Caption.ToLower() != "result" || recordset.Tables[0].Rows.Count == 0 || recordset.Tables[0].Rows[0].IsNull(0) || !Utils.IsNullBool(recordset.Tables[0].Rows[0].ItemArray[0], false)) {
-                                ret["result"] = (int)0;
-                                ret["error"] = (int)1111;
+                                ret["result"] = 0;
+                                ret["error"] = 1111;
                                 ret["errormsg"] = "db save objtype default privileges error";
                                 return ret;
                             }
@@ -777,8 +777,8 @@ namespace WebClientPlugin {
                         recordset = null;
                         QueryToServer.ExecDbProcSelf(knotQuery, out recordset);
                         if (recordset == null || recordset.Tables.Count == 0 || recordset.Tables[0].Columns[0].Caption.ToLower() != "knot" || recordset.Tables[0].Rows.Count == 0 || recordset.Tables[0].Rows[0].IsNull(0)) {
-                            ret["result"] = (int)0;
-                            ret["error"] = (int)1112;
+                            ret["result"] = 0;
+                            ret["error"] = 1112;
                             ret["errormsg"] = "db get knot for general module role privilege error";
                             return ret;
                         }
@@ -824,8 +824,8 @@ namespace WebClientPlugin {
                         recordset = null;
                         QueryToServer.ExecDbProcSelf(sqlBuilder.ToString(), out recordset);
                         if (recordset == null || recordset.Tables.Count == 0 || recordset.Tables[0].Columns[0].Caption.ToLower() != "result" || recordset.Tables[0].Rows.Count == 0 || recordset.Tables[0].Rows[0].IsNull(0) || !Utils.IsNullBool(recordset.Tables[0].Rows[0].ItemArray[0], false)) {
-                            ret["result"] = (int)0;
-                            ret["error"] = (int)1114;
+                            ret["result"] = 0;
+                            ret["error"] = 1114;
                             ret["errormsg"] = "db save role privileges error";
                             return ret;
                         }
