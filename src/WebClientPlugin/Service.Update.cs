@@ -192,19 +192,19 @@ namespace WebClientPlugin
                 string dirTempModule = System.IO.Path.Combine(dirTemp, string.Format("Modules\\{0}_{1}", string.IsNullOrWhiteSpace(moduleid) ? "unknown" : moduleid, Guid.NewGuid().ToString().Substring(0, 8)));
                 string strFullNameModuleArchive = "";
 
-                CModuleData mmMdl = null;
+                CModuleData module = null;
 
                 try
                 {
                     if( !string.IsNullOrEmpty(path) )
                     {
-                        string path1 = System.IO.Path.Combine(dirTemp, path);
-                        string path2 = System.IO.Path.Combine(dirWork, path);
+                        string tempZipPath = System.IO.Path.Combine(dirTemp, path);
+                        string workZipPath = System.IO.Path.Combine(dirWork, path);
                         
-                        if( IsArchivePathUnderDirectory(path1, dirTemp) && System.IO.File.Exists(path1) )
-                            strFullNameModuleArchive = System.IO.Path.GetFullPath(path1);
-                        if( IsArchivePathUnderDirectory(path2, dirWork) && System.IO.File.Exists(path2) )
-                            strFullNameModuleArchive = System.IO.Path.GetFullPath(path2);
+                        if( IsArchivePathUnderDirectory(tempZipPath, dirTemp) && System.IO.File.Exists(tempZipPath) )
+                            strFullNameModuleArchive = System.IO.Path.GetFullPath(tempZipPath);
+                        if( IsArchivePathUnderDirectory(workZipPath, dirWork) && System.IO.File.Exists(workZipPath) )
+                            strFullNameModuleArchive = System.IO.Path.GetFullPath(workZipPath);
 
                         if( string.IsNullOrEmpty(strFullNameModuleArchive) )
                         {
@@ -239,7 +239,7 @@ namespace WebClientPlugin
                     }
                     else
                     {
-                        EDbModuleExistsResult exists = internal_GetModuleDB(moduleid, out mmMdl);
+                        EDbModuleExistsResult exists = internal_GetModuleDB(moduleid, out module);
                         if( exists == EDbModuleExistsResult.ErrorQuery )
                         {
                             R["result"] = 0;
@@ -256,33 +256,33 @@ namespace WebClientPlugin
 
                         string dldUrl = m_ServiceDomain.TrimEnd('/') + "/" + string.Format("api/v1/modules/{0}?filter=suitablePackages&appVersion={1}", moduleid, appVersion);
                         dldUrl += string.Format("&lanvariaVersion={0}&lanvariaSerial={1}", Crypt.FromUrlEncodeUTF8(m_LanvariaVersion), m_LanvariaRegSerial);
-                        WaitObject wo = null;
-                        EWebResult wr = internal_MakeWebRequest(dldUrl, 20000, System.Text.Encoding.UTF8, out wo);
-                        if( wr == EWebResult.TimeoutEvent )
+                        WaitObject waitObject = null;
+                        EWebResult webResult = internal_MakeWebRequest(dldUrl, 20000, System.Text.Encoding.UTF8, out waitObject);
+                        if( webResult == EWebResult.TimeoutEvent )
                         {
                             R["result"] = 0;
                             R["error"] = (uint)1022;
                             R["errormsg"] = "http timeout wait response";
                             return R;
-                        }else if( wr == EWebResult.HttpUndefined )
+                        }else if( webResult == EWebResult.HttpUndefined )
                         {
                             R["result"] = 0;
                             R["error"] = (uint)1023;
                             R["errormsg"] = "http request error detecting module";
                             return R;
-                        }else if( wr == EWebResult.HttpTimeout )
+                        }else if( webResult == EWebResult.HttpTimeout )
                         {
                             R["result"] = 0;
                             R["error"] = (uint)1024;
                             R["errormsg"] = "http timeout detecting module";
                             return R;
-                        }else if( wr == EWebResult.HttpError )
+                        }else if( webResult == EWebResult.HttpError )
                         {
                             R["result"] = 0;
                             R["error"] = (uint)1023;
-                            R["errormsg"] = string.Format("http response error detecting module: {0}", wo.ResponseErrorCode);
+                            R["errormsg"] = string.Format("http response error detecting module: {0}", waitObject.ResponseErrorCode);
                             return R;
-                        }else if( wo == null )
+                        }else if( waitObject == null )
                         {
                             R["result"] = 0;
                             R["error"] = (uint)1022;
@@ -290,7 +290,7 @@ namespace WebClientPlugin
                             return R;
                         }
 
-                        if( string.IsNullOrWhiteSpace(wo.ResponseContent) )
+                        if( string.IsNullOrWhiteSpace(waitObject.ResponseContent) )
                         {
                             R["result"] = 0;
                             R["error"] = (uint)1025;
@@ -298,11 +298,11 @@ namespace WebClientPlugin
                             return R;
                         }
 
-                        Hashtable ResponseHT = null;
+                        Hashtable packageInfo = null;
                         try
                         {
-                            object obj = ParserJSON.Parse(wo.ResponseContent);
-                            ResponseHT = obj as Hashtable;
+                            object obj = ParserJSON.Parse(waitObject.ResponseContent);
+                            packageInfo = obj as Hashtable;
                         }catch( Exception )
                         {
                             R["result"] = 0;
@@ -311,7 +311,7 @@ namespace WebClientPlugin
                             return R;
                         }
 
-                        if( ResponseHT == null )
+                        if( packageInfo == null )
                         {
                             R["result"] = 0;
                             R["error"] = (uint)1027;
@@ -319,11 +319,11 @@ namespace WebClientPlugin
                             return R;
                         }
 
-                        string RHT_Link = Utils.IsNullString(ResponseHT["link"], "");
-                        string RHT_Version = Utils.IsNullString(ResponseHT["version"], "");
-                        string RHT_MD5 = Utils.IsNullString(ResponseHT["md5"], "");
+                        string packageLink = Utils.IsNullString(packageInfo["link"], "");
+                        string packageVersion = Utils.IsNullString(packageInfo["version"], "");
+                        string packageHash = Utils.IsNullString(packageInfo["md5"], "");
 
-                        if( string.IsNullOrWhiteSpace(RHT_Link) || string.IsNullOrWhiteSpace(RHT_Version) )
+                        if( string.IsNullOrWhiteSpace(packageLink) || string.IsNullOrWhiteSpace(packageVersion) )
                         {
                             R["result"] = 0;
                             R["error"] = (uint)1028;
@@ -331,9 +331,9 @@ namespace WebClientPlugin
                             return R;
                         }
 
-                        string filename = RHT_Link.Split('?')[0].Split('/')[RHT_Link.Split('?')[0].Split('/').Length - 1];
+                        string filename = packageLink.Split('?')[0].Split('/')[packageLink.Split('?')[0].Split('/').Length - 1];
 
-                        if( mmMdl.version == RHT_Version )
+                        if( module.version == packageVersion )
                         {
                             R["result"] = 0;
                             R["error"] = (uint)1008;
@@ -344,8 +344,8 @@ namespace WebClientPlugin
                         {
                             try
                             {
-                                SemanticVersion curVer = new SemanticVersion(mmMdl.version);
-                                SemanticVersion newVer = new SemanticVersion(RHT_Version);
+                                SemanticVersion curVer = new SemanticVersion(module.version);
+                                SemanticVersion newVer = new SemanticVersion(packageVersion);
                                 int vcr = curVer.CompareTo(newVer);
                                 switch( vcr )
                                 {
@@ -380,45 +380,45 @@ namespace WebClientPlugin
                         try
                         {
                             System.IO.Directory.CreateDirectory(dirTempModule);
-                        }catch( Exception apeE )
+                        }catch( Exception ex )
                         {
                             R["result"] = 0;
                             R["error"] = (uint)1012;
-                            R["errormsg"] = string.Format("file access error: {0}", apeE.Message);
+                            R["errormsg"] = string.Format("file access error: {0}", ex.Message);
                             return R;
                         }
 
-                        string dldUrlFile = m_ServiceDomain.TrimEnd('/') + "/" + RHT_Link.TrimStart('/');
+                        string dldUrlFile = m_ServiceDomain.TrimEnd('/') + "/" + packageLink.TrimStart('/');
                         if( dldUrlFile.IndexOf("?") < 0 )
                             dldUrlFile += "?x=1";
                         dldUrlFile += string.Format("&lanvariaVersion={0}&lanvariaSerial={1}", Crypt.FromUrlEncodeUTF8(m_LanvariaVersion), m_LanvariaRegSerial);
-                        wo = null;
-                        wr = internal_MakeWebRequest(dldUrlFile, 20000, m_BinaryEncoding, out wo);
-                        if( wr == EWebResult.TimeoutEvent )
+                        waitObject = null;
+                        webResult = internal_MakeWebRequest(dldUrlFile, 20000, m_BinaryEncoding, out waitObject);
+                        if( webResult == EWebResult.TimeoutEvent )
                         {
                             R["result"] = 0;
                             R["error"] = (uint)1022;
                             R["errormsg"] = "http timeout wait response";
                             return R;
-                        }else if( wr == EWebResult.HttpUndefined )
+                        }else if( webResult == EWebResult.HttpUndefined )
                         {
                             R["result"] = 0;
                             R["error"] = (uint)1023;
                             R["errormsg"] = "http request error downloading module";
                             return R;
-                        }else if( wr == EWebResult.HttpTimeout )
+                        }else if( webResult == EWebResult.HttpTimeout )
                         {
                             R["result"] = 0;
                             R["error"] = (uint)1024;
                             R["errormsg"] = "http timeout downloading module";
                             return R;
-                        }else if( wr == EWebResult.HttpError )
+                        }else if( webResult == EWebResult.HttpError )
                         {
                             R["result"] = 0;
                             R["error"] = (uint)1023;
-                            R["errormsg"] = string.Format("http response error downloading module: {0}", wo.ResponseErrorCode);
+                            R["errormsg"] = string.Format("http response error downloading module: {0}", waitObject.ResponseErrorCode);
                             return R;
-                        }else if( wo == null )
+                        }else if( waitObject == null )
                         {
                             R["result"] = 0;
                             R["error"] = (uint)1022;
@@ -426,7 +426,7 @@ namespace WebClientPlugin
                             return R;
                         }
 
-                        if( string.IsNullOrWhiteSpace(wo.ResponseContent) )
+                        if( string.IsNullOrWhiteSpace(waitObject.ResponseContent) )
                         {
                             R["result"] = 0;
                             R["error"] = (uint)1025;
@@ -434,12 +434,12 @@ namespace WebClientPlugin
                             return R;
                         }
 
-                        byte[] bFileRaw = m_BinaryEncoding.GetBytes(wo.ResponseContent);
+                        byte[] content = m_BinaryEncoding.GetBytes(waitObject.ResponseContent);
 
-                        if( !string.IsNullOrEmpty(RHT_MD5) )
+                        if( !string.IsNullOrEmpty(packageHash) )
                         {
-                            string strMD5Actual = Crypt.GetMD5(bFileRaw);
-                            if( !RHT_MD5.ToUpper().Equals(strMD5Actual.ToUpper()) )
+                            string contentHash = Crypt.GetMD5(content);
+                            if( !packageHash.ToUpper().Equals(contentHash.ToUpper()) )
                             {
                                 R["result"] = 0;
                                 R["error"] = 1033;
@@ -450,12 +450,12 @@ namespace WebClientPlugin
 
                         try
                         {
-                            FileOperator.WriteBinaryFile(strFullNameModuleArchive, bFileRaw);
-                        }catch( Exception apeE )
+                            FileOperator.WriteBinaryFile(strFullNameModuleArchive, content);
+                        }catch( Exception ex )
                         {
                             R["result"] = 0;
                             R["error"] = (uint)1012;
-                            R["errormsg"] = string.Format("file access error: {0}", apeE.Message);
+                            R["errormsg"] = string.Format("file access error: {0}", ex.Message);
                             return R;
                         }
                     }
@@ -481,12 +481,12 @@ namespace WebClientPlugin
                         return R;
                     }
                     
-                    string strManifest = FileOperator.ReadTextFileUTF8(strFullNameManifest);
-                    Hashtable htManifest = null;
+                    string manifestText = FileOperator.ReadTextFileUTF8(strFullNameManifest);
+                    Hashtable manifest = null;
                     try
                     {
-                        object obj = ParserJSON.Parse(strManifest);
-                        htManifest = obj as Hashtable;
+                        object obj = ParserJSON.Parse(manifestText);
+                        manifest = obj as Hashtable;
                     }catch
                     {
                         R["result"] = 0;
@@ -495,7 +495,7 @@ namespace WebClientPlugin
                         return R;
                     }
 
-                    if( htManifest == null )
+                    if( manifest == null )
                     {
                         R["result"] = 0;
                         R["error"] = (uint)1031;
@@ -503,77 +503,77 @@ namespace WebClientPlugin
                         return R;
                     }
 
-                    int HT_ManifestVersion = Utils.IsNullInt(htManifest["manifestVersion"], 0);
+                    int manifestVersion = Utils.IsNullInt(manifest["manifestVersion"], 0);
 
-                    string HT_Id = Utils.IsNullString(htManifest["id"], "");
+                    string manifestId = Utils.IsNullString(manifest["id"], "");
                     if( string.IsNullOrWhiteSpace(moduleid) )
-                        moduleid = HT_Id;
+                        moduleid = manifestId;
 
-                    string HT_Caption = Utils.IsNullStringStrict(htManifest["caption"], "");
-                    if( string.IsNullOrEmpty(HT_Caption) )
-                        HT_Caption = GetLangValue(htManifest["name"] as System.Collections.Hashtable);
-                    if( string.IsNullOrEmpty(HT_Caption) )
-                        HT_Caption = (HT_Id.Length > 0 ? HT_Id.Substring(0, 1).ToUpper() + HT_Id.Remove(0, 1) : HT_Id);
-                    ArrayList HT_LangArray = htManifest["languages"] as ArrayList;
-                    if( HT_LangArray == null )
+                    string moduleCaption = Utils.IsNullStringStrict(manifest["caption"], "");
+                    if( string.IsNullOrEmpty(moduleCaption) )
+                        moduleCaption = GetLangValue(manifest["name"] as System.Collections.Hashtable);
+                    if( string.IsNullOrEmpty(moduleCaption) )
+                        moduleCaption = (manifestId.Length > 0 ? manifestId.Substring(0, 1).ToUpper() + manifestId.Remove(0, 1) : manifestId);
+                    ArrayList languages = manifest["languages"] as ArrayList;
+                    if( languages == null )
                     {
-                        HT_LangArray = new ArrayList();
-                        string xLang = Utils.IsNullString(htManifest["languages"], "");
-                        if( !string.IsNullOrWhiteSpace(xLang) )
+                        languages = new ArrayList();
+                        string language = Utils.IsNullString(manifest["languages"], "");
+                        if( !string.IsNullOrWhiteSpace(language) )
                         {
-                            HT_LangArray.Add(xLang);
+                            languages.Add(language);
                         }
                     }
 
-                    string HT_Version = Utils.IsNullString(htManifest["version"], "");
-                    string HT_AppVersion = Utils.IsNullString(htManifest["appVersion"], "");
-                    string HT_LanvariaVersion = Utils.IsNullString(htManifest["lanvariaVersion"], "");
-                    ArrayList HT_ScriptArray = htManifest["scripts"] as ArrayList;
-                    if( HT_ScriptArray == null )
+                    string moduleVersion = Utils.IsNullString(manifest["version"], "");
+                    string moduleAppVersion = Utils.IsNullString(manifest["appVersion"], "");
+                    string moduleLanvariaVersion = Utils.IsNullString(manifest["lanvariaVersion"], "");
+                    ArrayList scripts = manifest["scripts"] as ArrayList;
+                    if( scripts == null )
                     {
-                        HT_ScriptArray = new ArrayList();
-                        string xScript = Utils.IsNullString(htManifest["scripts"], "");
-                        if( !string.IsNullOrWhiteSpace(xScript) )
+                        scripts = new ArrayList();
+                        string scriptItem = Utils.IsNullString(manifest["scripts"], "");
+                        if( !string.IsNullOrWhiteSpace(scriptItem) )
                         {
-                            HT_ScriptArray.Add(xScript);
+                            scripts.Add(scriptItem);
                         }
                     }
-                    ArrayList HT_StyleArray = htManifest["styles"] as ArrayList;
-                    if( HT_StyleArray == null )
+                    ArrayList styles = manifest["styles"] as ArrayList;
+                    if( styles == null )
                     {
-                        HT_StyleArray = new ArrayList();
-                        string xStyle = Utils.IsNullString(htManifest["styles"], "");
-                        if( !string.IsNullOrWhiteSpace(xStyle) )
+                        styles = new ArrayList();
+                        string styleItem = Utils.IsNullString(manifest["styles"], "");
+                        if( !string.IsNullOrWhiteSpace(styleItem) )
                         {
-                            HT_StyleArray.Add(xStyle);
+                            styles.Add(styleItem);
                         }
                     }
-                    string HT_WwwDir = Utils.IsNullString(htManifest["wwwDir"], "");
-                    string HT_SqlDir = Utils.IsNullString(htManifest["sqlDir"], "");
-                    Hashtable HT_ObjTypeArray = htManifest["objectPrivileges"] as Hashtable;
-                    if( HT_ObjTypeArray == null )
+                    string manifestWwwDir = Utils.IsNullString(manifest["wwwDir"], "");
+                    string manifestSqlDir = Utils.IsNullString(manifest["sqlDir"], "");
+                    Hashtable objectPrivileges = manifest["objectPrivileges"] as Hashtable;
+                    if( objectPrivileges == null )
                     {
-                        HT_ObjTypeArray = new Hashtable();
+                        objectPrivileges = new Hashtable();
                     }
-                    ArrayList HT_PrivilegeArray = htManifest["privileges"] as ArrayList;
-                    if( HT_PrivilegeArray == null )
+                    ArrayList privileges = manifest["privileges"] as ArrayList;
+                    if( privileges == null )
                     {
-                        HT_PrivilegeArray = new ArrayList();
+                        privileges = new ArrayList();
                     }
-                    ArrayList HT_RoleArray = htManifest["roles"] as ArrayList;
-                    if( HT_RoleArray == null )
+                    ArrayList roles = manifest["roles"] as ArrayList;
+                    if( roles == null )
                     {
-                        HT_RoleArray = new ArrayList();
+                        roles = new ArrayList();
                     }
                     
                     {
-                        bool isBusyLocalFlag = false;
+                        bool moduleLockTaken = false;
                         if( !bModuleBusyFlag && !string.IsNullOrEmpty(moduleid) )
                         {
-                            isBusyLocalFlag = false;
+                            moduleLockTaken = false;
                             try
                             {
-                                System.Threading.Monitor.Enter(lockTarget = m_ModuleBusyFlags.SyncRoot, ref isBusyLocalFlag);
+                                System.Threading.Monitor.Enter(lockTarget = m_ModuleBusyFlags.SyncRoot, ref moduleLockTaken);
                                 bool bModuleBusy = Utils.IsNullBool(m_ModuleBusyFlags[moduleid], false);
                                 if( bModuleBusy )
                                 {
@@ -587,14 +587,14 @@ namespace WebClientPlugin
                             }
                             finally
                             {
-                                if( isBusyLocalFlag )
+                                if( moduleLockTaken )
                                     System.Threading.Monitor.Exit(lockTarget);
                             }
                         }
                     }
 
                     {
-                        EDbModuleExistsResult exists = internal_GetModuleDB(moduleid, out mmMdl);
+                        EDbModuleExistsResult exists = internal_GetModuleDB(moduleid, out module);
                         if( exists == EDbModuleExistsResult.ErrorQuery )
                         {
                             R["result"] = 0;
@@ -609,7 +609,7 @@ namespace WebClientPlugin
                             return R;
                         }
 
-                        if( mmMdl.version == HT_Version )
+                        if( module.version == moduleVersion )
                         {
                             R["result"] = 0;
                             R["error"] = (uint)1008;
@@ -618,8 +618,8 @@ namespace WebClientPlugin
                         }
                         else
                         {
-                            SemanticVersion curVer = new SemanticVersion(mmMdl.version);
-                            SemanticVersion newVer = new SemanticVersion(HT_Version);
+                            SemanticVersion curVer = new SemanticVersion(module.version);
+                            SemanticVersion newVer = new SemanticVersion(moduleVersion);
                             int vcr = curVer.CompareTo(newVer);
                             switch( vcr )
                             {
@@ -642,14 +642,14 @@ namespace WebClientPlugin
                             }
                         }
 
-                        if( string.IsNullOrWhiteSpace(HT_WwwDir) )
+                        if( string.IsNullOrWhiteSpace(manifestWwwDir) )
                         {
                             R["result"] = 0;
                             R["error"] = (uint)1031;
                             R["errormsg"] = "wwwdir not found";
                             return R;
                         }
-                        string srcModuleSiteDir = System.IO.Path.Combine(arcFilesDir, HT_WwwDir);
+                        string srcModuleSiteDir = System.IO.Path.Combine(arcFilesDir, manifestWwwDir);
                         string dstModuleSiteDir = System.IO.Path.Combine(dirHome, string.Format("Modules\\{0}", moduleid));
                         try
                         {
@@ -657,11 +657,11 @@ namespace WebClientPlugin
                                 System.IO.Directory.CreateDirectory(dstModuleSiteDir);
                             if( System.IO.Directory.Exists(srcModuleSiteDir) )
                                 FileOperator.DirectoryCopy(srcModuleSiteDir, dstModuleSiteDir);
-                        }catch( Exception apeE )
+                        }catch( Exception ex )
                         {
                             R["result"] = 0;
                             R["error"] = (uint)1012;
-                            R["errormsg"] = string.Format("file access error: {0}", apeE.Message);
+                            R["errormsg"] = string.Format("file access error: {0}", ex.Message);
                             return R;
                         }
 
@@ -670,13 +670,13 @@ namespace WebClientPlugin
 
                         string strSQL = "";
 
-                        dbPrimaryDatabase= mmMdl.dbname;
-                        dbPrimaryUserlogin = mmMdl.dbuserlogin;
-                        dbPrimaryUserpass = mmMdl.dbuserpass;
-                        dbPrimaryLastUpdateFile = mmMdl.dblastupdatefile;
+                        dbPrimaryDatabase= module.dbname;
+                        dbPrimaryUserlogin = module.dbuserlogin;
+                        dbPrimaryUserpass = module.dbuserpass;
+                        dbPrimaryLastUpdateFile = module.dblastupdatefile;
 
-                        string archiveSqlFolder = System.IO.Path.Combine(arcFilesDir, HT_SqlDir);
-                        if( !string.IsNullOrWhiteSpace(HT_SqlDir) )
+                        string archiveSqlFolder = System.IO.Path.Combine(arcFilesDir, manifestSqlDir);
+                        if( !string.IsNullOrWhiteSpace(manifestSqlDir) )
                         {
                             if( ! System.IO.Directory.Exists(archiveSqlFolder) )
                             {
@@ -690,34 +690,33 @@ namespace WebClientPlugin
 
                             if( sqlFiles.Length > 0 )
                             {
-                                if( string.IsNullOrWhiteSpace(mmMdl.dbname) )
+                                if( string.IsNullOrWhiteSpace(module.dbname) )
                                 {
                                     dbPrimaryDatabase = string.Format("WO_Module_{0}", moduleid.ToLower());
                                     dbPrimaryUserlogin = string.Format("WO_ModuleUser_{0}", moduleid.ToLower());
                                     dbPrimaryUserpass = string.Concat(Utils.GenerageStrongPassword(), "-Aa1-", System.Guid.NewGuid().ToString().Substring(0, 4));
                                 }
 
-                                string strMDB = QueryToServer.GetConfigurationValue("DBConnectionString");
+                                string moduleConnectionString = QueryToServer.GetConfigurationValue("DBConnectionString");
                                 bool bStaticDatabaseCreated = false;
 
                                 System.Text.StringBuilder sbNewConnectionString = new System.Text.StringBuilder();
-                                string[] cn = strMDB.Split(';');
+                                string[] connectionParts = moduleConnectionString.Split(';');
                                 bool fDatabasePresent = false;
                                 bool fUidPresent = false;
                                 bool fPwdPresent = false;
                                 {
                                     bool keyReplaced;
-                                    for( int i = 0; i < cn.Length; ++i )
+                                    for( int i = 0; i < connectionParts.Length; ++i )
                                     {
-                                        string key = cn[i];
-                                        string[] e = key.Split('=');
-                                        switch( e[0].Trim().ToLower() )
+                                        string[] pair = connectionParts[i].Split('=');
+                                        switch( pair[0].Trim().ToLower() )
                                         {
                                             case "database":
                                             case "initial catalog":
                                             {
                                                 fDatabasePresent = true;
-                                                sbNewConnectionString.Append(string.Format("{0}={1};", e[0].Trim(), dbPrimaryDatabase));
+                                                sbNewConnectionString.Append(string.Format("{0}={1};", pair[0].Trim(), dbPrimaryDatabase));
                                                 keyReplaced = true;
                                                 break;
                                             }
@@ -726,7 +725,7 @@ namespace WebClientPlugin
                                             case "user id":
                                             {
                                                 fUidPresent = true;
-                                                sbNewConnectionString.Append(string.Format("{0}={1};", e[0].Trim(), dbPrimaryUserlogin));
+                                                sbNewConnectionString.Append(string.Format("{0}={1};", pair[0].Trim(), dbPrimaryUserlogin));
                                                 keyReplaced = true;
                                                 break;
                                             }
@@ -737,7 +736,7 @@ namespace WebClientPlugin
                                             case "userpwd":
                                             {
                                                 fPwdPresent = true;
-                                                sbNewConnectionString.Append(string.Format("{0}={1};", e[0].Trim(), dbPrimaryUserpass));
+                                                sbNewConnectionString.Append(string.Format("{0}={1};", pair[0].Trim(), dbPrimaryUserpass));
                                                 keyReplaced = true;
                                                 break;
                                             }
@@ -748,7 +747,7 @@ namespace WebClientPlugin
                                             }
                                         }
                                         if (!keyReplaced) {
-                                            sbNewConnectionString.Append(cn[i]);
+                                            sbNewConnectionString.Append(connectionParts[i]);
                                             sbNewConnectionString.Append(";");
                                         }
                                     }
@@ -761,9 +760,9 @@ namespace WebClientPlugin
                                 if( ! fPwdPresent )
                                     sbNewConnectionString.Append(string.Format("pwd={0};", dbPrimaryUserpass));
 
-                                strMDB = sbNewConnectionString.ToString().TrimEnd(';');
+                                moduleConnectionString = sbNewConnectionString.ToString().TrimEnd(';');
 
-                                if( string.IsNullOrWhiteSpace(mmMdl.dbname) )
+                                if( string.IsNullOrWhiteSpace(module.dbname) )
                                 {
                                     try
                                     {
@@ -926,7 +925,7 @@ namespace WebClientPlugin
                                     {
                                         dbPrimaryLastUpdateFile = fileName;
                                         strSQL = FileOperator.ReadTextFileUTF8(filePath);
-                                        System.Text.RegularExpressions.Regex regNotWhiteSpaces = new System.Text.RegularExpressions.Regex(@"^\s*$");
+                                        System.Text.RegularExpressions.Regex emptyLineRegex = new System.Text.RegularExpressions.Regex(@"^\s*$");
                                         string currentCommand = "";
                                         int iStart = 0;
                                         int iGO = 0;
@@ -937,28 +936,28 @@ namespace WebClientPlugin
                                             {
                                                 int iAfterGO = strSQL.IndexOf("\n", iGO + 2);
                                                 int ibeforeGO = -1;
-                                                int ieGO = 0;
-                                                while( ieGO >= 0 && ieGO < iGO ) 
+                                                int position = 0;
+                                                while( position >= 0 && position < iGO ) 
                                                 {
-                                                    ieGO = strSQL.IndexOf("\n", ieGO + 1);
-                                                    if( ieGO < iGO && ieGO >= 0 ) 
-                                                        ibeforeGO = ieGO;
+                                                    position = strSQL.IndexOf("\n", position + 1);
+                                                    if( position < iGO && position >= 0 ) 
+                                                        ibeforeGO = position;
                                                 }
                                                 if( ibeforeGO < 0 ) 
                                                 {
                                                     iStart = iGO + 1;
                                                     continue;
                                                 }
-                                                string sBefore = strSQL.Substring(ibeforeGO + 1, iGO - ibeforeGO - 1);
-                                                if( ! regNotWhiteSpaces.IsMatch(sBefore) )
+                                                string textBefore = strSQL.Substring(ibeforeGO + 1, iGO - ibeforeGO - 1);
+                                                if( ! emptyLineRegex.IsMatch(textBefore) )
                                                 {
                                                     iStart = iGO + 1;
                                                     continue;
                                                 } 
                                                 if( iAfterGO < 0 )
                                                     iAfterGO = strSQL.Length;
-                                                string sa = strSQL.Substring(iGO + 2, iAfterGO - iGO - 2);
-                                                if( ! regNotWhiteSpaces.IsMatch(sa) ) 
+                                                string textAfter = strSQL.Substring(iGO + 2, iAfterGO - iGO - 2);
+                                                if( ! emptyLineRegex.IsMatch(textAfter) ) 
                                                 {
                                                     iStart = iGO + 1;
                                                     continue;
@@ -992,7 +991,7 @@ namespace WebClientPlugin
                                                     currentCommand = currentCommand.Replace("[$_oktellsettings]", string.Format("[{0}]", strDbNameSettings));
                                             }
 
-                                            if( ! QueryToServer.ExecDbProcOther(strMDB, currentCommand, out ds) )
+                                            if( ! QueryToServer.ExecDbProcOther(moduleConnectionString, currentCommand, out ds) )
                                             {
                                                 R["result"] = 0;
                                                 R["error"] = (uint)1103;
@@ -1021,13 +1020,13 @@ exec dbo.WO_InstalledModules_Update
     @manifest = '{7}'
 ",
                                 GetDbStr(moduleid),
-                                GetDbStr(HT_Caption),
+                                GetDbStr(moduleCaption),
                                 GetDbStr(""),
-                                GetDbStr(HT_Version),
-                                GetDbStr(HT_AppVersion),
+                                GetDbStr(moduleVersion),
+                                GetDbStr(moduleAppVersion),
                                 userId,
                                 GetDbStr(dbPrimaryLastUpdateFile),
-                                GetDbStr(strManifest)
+                                GetDbStr(manifestText)
                             );
                             if( ! QueryToServer.ExecDbProcSelf(strSQL, out ds) )
                             {
@@ -1038,15 +1037,15 @@ exec dbo.WO_InstalledModules_Update
                             }
 
                             System.Text.StringBuilder sb = new System.Text.StringBuilder();
-                            System.Collections.IDictionaryEnumerator optDictEnum = HT_ObjTypeArray.GetEnumerator();
-                            while( optDictEnum.MoveNext() )
+                            System.Collections.IDictionaryEnumerator objectEnumerator = objectPrivileges.GetEnumerator();
+                            while( objectEnumerator.MoveNext() )
                             {
-                                string optKey = (string)optDictEnum.Key;
-                                string optFullCode = string.Format("wo.{0}.{1}", moduleid, optKey);
-                                Hashtable optHT = optDictEnum.Value as Hashtable;
-                                bool optUseProject = Utils.IsNullBool(optHT["inProject"], false);
-                                IList optList = optHT["privileges"] as IList ?? new ArrayList();
-                                IList optListDefaults = optHT["defaultPrivileges"] as IList ?? new ArrayList();
+                                string objectCode = (string)objectEnumerator.Key;
+                                string objectCodeFull = string.Format("wo.{0}.{1}", moduleid, objectCode);
+                                Hashtable objectInfo = objectEnumerator.Value as Hashtable;
+                                bool inProject = Utils.IsNullBool(objectInfo["inProject"], false);
+                                IList objectPrivilegeList = objectInfo["privileges"] as IList ?? new ArrayList();
+                                IList defaultPrivilegeList = objectInfo["defaultPrivileges"] as IList ?? new ArrayList();
             
                                 strSQL = string.Format(
     @"
@@ -1057,9 +1056,9 @@ exec WO_InstalledModules_ObjectTypes_AddUpdate
     @useproject = {3}
 ",  
                                     GetDbStr(moduleid),
-                                    GetDbStr(optKey),
-                                    GetDbStr(optFullCode),
-                                    optUseProject);
+                                    GetDbStr(objectCode),
+                                    GetDbStr(objectCodeFull),
+                                    inProject);
 
                                 ds = null;
                                 QueryToServer.ExecDbProcSelf(strSQL, out ds);
@@ -1155,31 +1154,31 @@ exec dbo.A_Policy_ObjectPrivileges_Clear
                                     objtypeid
                                 ));
 
-                                for( int i = 0; i < optList.Count; ++i )
+                                for( int i = 0; i < objectPrivilegeList.Count; ++i )
                                 {
-                                    Hashtable codeHT = optList[i] as Hashtable;
-                                    CPolicyPrivilege optPrivilege = new CPolicyPrivilege();
+                                    Hashtable privilegeInfo = objectPrivilegeList[i] as Hashtable;
+                                    CPolicyPrivilege privilege = new CPolicyPrivilege();
                                     
-                                    string strCode = Utils.IsNullString(codeHT["code"], "");
-                                    optPrivilege.code = string.Format("wo.{0}.o.{1}", moduleid, strCode);
+                                    string privilegeCode = Utils.IsNullString(privilegeInfo["code"], "");
+                                    privilege.code = string.Format("wo.{0}.o.{1}", moduleid, privilegeCode);
                                     
-                                    CPolicyPrivilege dbPrivilege = dbPrivilegesMap[optPrivilege.code] as CPolicyPrivilege;
+                                    CPolicyPrivilege dbPrivilege = dbPrivilegesMap[privilege.code] as CPolicyPrivilege;
                                     if( dbPrivilege != null ) 
-                                        optPrivilege.id = dbPrivilege.id;
+                                        privilege.id = dbPrivilege.id;
                                     else
-                                        optPrivilege.id = Guid.NewGuid();
+                                        privilege.id = Guid.NewGuid();
 
-                                    optPrivilege.levelNesting = Utils.IsNullInt(codeHT["level"], 0);
-                                    optPrivilege.isPolicyModify = Utils.IsNullBool(codeHT["isGeneralModify"], false);
-                                    optPrivilege.knot = string.Format("{0}.{1}", objtypeid, i + 1);
-                                    optPrivilege.name = Utils.IsNullStringStrict(codeHT["name"], "");
-                                    if( string.IsNullOrEmpty(optPrivilege.name) )
+                                    privilege.levelNesting = Utils.IsNullInt(privilegeInfo["level"], 0);
+                                    privilege.isPolicyModify = Utils.IsNullBool(privilegeInfo["isGeneralModify"], false);
+                                    privilege.knot = string.Format("{0}.{1}", objtypeid, i + 1);
+                                    privilege.name = Utils.IsNullStringStrict(privilegeInfo["name"], "");
+                                    if( string.IsNullOrEmpty(privilege.name) )
                                     {
-                                        optPrivilege.name = GetLangValue(codeHT["name"] as System.Collections.Hashtable);
+                                        privilege.name = GetLangValue(privilegeInfo["name"] as System.Collections.Hashtable);
                                     }
 
-                                    mapById[optPrivilege.id] = optPrivilege;
-                                    mapByCode[optPrivilege.code] = optPrivilege;
+                                    mapById[privilege.id] = privilege;
+                                    mapByCode[privilege.code] = privilege;
 
                                     sb.Append(string.Format(
     @"
@@ -1195,15 +1194,15 @@ exec dbo.WO_Policy_ObjectPrivileges_Save
     @isPolicyModify = {8},
     @modulecode = '{9}'
 ",
-                                        optPrivilege.id,
+                                        privilege.id,
                                         objtypeid,
-                                        GetDbStr(optPrivilege.knot),
-                                        GetDbStr(optPrivilege.name),
-                                        GetDbStr(strCode),
-                                        GetDbStr(optPrivilege.code),
-                                        optPrivilege.levelNesting,
+                                        GetDbStr(privilege.knot),
+                                        GetDbStr(privilege.name),
+                                        GetDbStr(privilegeCode),
+                                        GetDbStr(privilege.code),
+                                        privilege.levelNesting,
                                         0,
-                                        optPrivilege.isPolicyModify,
+                                        privilege.isPolicyModify,
                                         GetDbStr(moduleid)
                                     ));
                                 }
@@ -1225,22 +1224,22 @@ Select cast(1 as bit) as result "
                                 }
 
                                 sb = new System.Text.StringBuilder();
-                                for( int i = 0; i < optListDefaults.Count; ++i )
+                                for( int i = 0; i < defaultPrivilegeList.Count; ++i )
                                 {
-                                    Hashtable codeHt = optListDefaults[i] as Hashtable;
-                                    string scode = Utils.IsNullString(codeHt["privilegeCode"], "");
-                                    string fcode = "";
-                                    if( !string.IsNullOrEmpty(scode) )
+                                    Hashtable defaultPrivilegeInfo = defaultPrivilegeList[i] as Hashtable;
+                                    string defaultPrivilegeCode = Utils.IsNullString(defaultPrivilegeInfo["privilegeCode"], "");
+                                    string defaultPrivilegeFullCode = "";
+                                    if( !string.IsNullOrEmpty(defaultPrivilegeCode) )
                                     {
-                                        fcode = string.Format("wo.{0}.o.{1}", moduleid, scode);
+                                        defaultPrivilegeFullCode = string.Format("wo.{0}.o.{1}", moduleid, defaultPrivilegeCode);
                                     }
-                                    Hashtable subjectHt = codeHt["subject"] as Hashtable;
+                                    Hashtable subject = defaultPrivilegeInfo["subject"] as Hashtable;
 
-                                    if( subjectHt != null )
+                                    if( subject != null )
                                     {
-                                        int subjtype = Utils.IsNullInt(subjectHt["type"], -1);
-                                        Guid subjid = Utils.IsNullGuid(subjectHt["id"], Guid.Empty);
-                                        Guid subjeid = Utils.IsNullGuid(subjectHt["eid"], Guid.Empty);
+                                        int subjtype = Utils.IsNullInt(subject["type"], -1);
+                                        Guid subjid = Utils.IsNullGuid(subject["id"], Guid.Empty);
+                                        Guid subjeid = Utils.IsNullGuid(subject["eid"], Guid.Empty);
             
                                         sb.Append(string.Format(
     @"
@@ -1254,7 +1253,7 @@ exec dbo.WO_Policy_ObjectPrivileges_DefaultSave
 ",
                                             GetDbStr(moduleid),
                                             objtypeid,
-                                            string.IsNullOrEmpty(fcode) ? "NULL" : string.Format("'{0}'", GetDbStr(fcode)),
+                                            string.IsNullOrEmpty(defaultPrivilegeFullCode) ? "NULL" : string.Format("'{0}'", GetDbStr(defaultPrivilegeFullCode)),
                                             subjtype,
                                             subjid == Guid.Empty ? "NULL" : string.Format("'{0}'", subjid),
                                             subjeid == Guid.Empty ? "NULL" : string.Format("'{0}'", subjeid)
@@ -1294,7 +1293,7 @@ exec dbo.WO_UserRoles_GetModuleKnotLevel
                                 return R;
                             }
 
-                            string rolebaseknot = Utils.IsNullString(ds.Tables[0].Rows[0][0], "");
+                            string moduleKnot = Utils.IsNullString(ds.Tables[0].Rows[0][0], "");
                     code = string.Format("wo.{0}", moduleid);
                     strSQL = string.Format(
     @"
@@ -1314,7 +1313,7 @@ exec WO_UserRoles_GetModuleSubRights
                                 return R;
                             }
 
-                            Hashtable cdIdHT = new Hashtable();
+                            Hashtable rightIdsByCode = new Hashtable();
                             for(int i = 0; i < ds.Tables[0].Rows.Count; ++i)
                             {
                                 Guid rowid = Guid.Empty;
@@ -1339,7 +1338,7 @@ exec WO_UserRoles_GetModuleSubRights
                                         } break;
                                     }
                                 }
-                                cdIdHT[rowcode] = rowid;
+                                rightIdsByCode[rowcode] = rowid;
                             }
 
                     strSQL = string.Format(
@@ -1359,24 +1358,24 @@ exec WO_UserRoles_ClearModuleSubRights
                             }
 
                             sb = new System.Text.StringBuilder();
-                            Hashtable knotRelHT = new Hashtable();
-                            knotRelHT[""] = rolebaseknot;
-                            Hashtable roleKnotDataHT = new Hashtable();
-                            roleKnotDataHT[rolebaseknot] = 0;
+                            Hashtable knotsByCode = new Hashtable();
+                            knotsByCode[""] = moduleKnot;
+                            Hashtable childCounters = new Hashtable();
+                            childCounters[moduleKnot] = 0;
 
-                            for( int i = 0; i < HT_PrivilegeArray.Count; ++i )
+                            for( int i = 0; i < privileges.Count; ++i )
                             {
-                                Hashtable codeHT = HT_PrivilegeArray[i] as Hashtable;
-                                string itemCode = Utils.IsNullString(codeHT["code"], "");
-                                string itemBasicCode = string.Format("wo.{0}.r.{1}", moduleid, itemCode);
-                                Guid itemId = Utils.IsNullGuid(cdIdHT[itemBasicCode], Guid.Empty);
-                                string itemName = Utils.IsNullStringStrict(codeHT["name"], "");
-                                if( string.IsNullOrEmpty(itemName) )
+                                Hashtable rightInfo = privileges[i] as Hashtable;
+                                string rightCode = Utils.IsNullString(rightInfo["code"], "");
+                                string rightFullCode = string.Format("wo.{0}.r.{1}", moduleid, rightCode);
+                                Guid rightId = Utils.IsNullGuid(rightIdsByCode[rightFullCode], Guid.Empty);
+                                string rightName = Utils.IsNullStringStrict(rightInfo["name"], "");
+                                if( string.IsNullOrEmpty(rightName) )
                                 {
-                                    itemName = GetLangValue(codeHT["name"] as System.Collections.Hashtable);
+                                    rightName = GetLangValue(rightInfo["name"] as System.Collections.Hashtable);
                                 }
 
-                                string[] codeParts = itemCode.Split('.');
+                                string[] codeParts = rightCode.Split('.');
                                 System.Text.StringBuilder sbParentCode = new System.Text.StringBuilder();
                                 for( int ii = 0; ii < codeParts.Length - 1; ++ii )
                                 {
@@ -1384,13 +1383,13 @@ exec WO_UserRoles_ClearModuleSubRights
                                         sbParentCode.Append('.');
                                     sbParentCode.Append(codeParts[ii]);
                                 }
-                                string parentKnot = knotRelHT[sbParentCode.ToString()] as string;
-                                int newKnot = Utils.IsNullInt( roleKnotDataHT[parentKnot], 0 ) + 1;
-                                roleKnotDataHT[parentKnot] = newKnot;
-                                string itemKnot = string.Format("{0}.{1}", parentKnot, newKnot);
+                                string parentKnot = knotsByCode[sbParentCode.ToString()] as string;
+                                int childIndex = Utils.IsNullInt( childCounters[parentKnot], 0 ) + 1;
+                                childCounters[parentKnot] = childIndex;
+                                string rightKnot = string.Format("{0}.{1}", parentKnot, childIndex);
 
-                                knotRelHT[itemCode] = itemKnot;
-                                roleKnotDataHT[itemKnot] = 0;
+                                knotsByCode[rightCode] = rightKnot;
+                                childCounters[rightKnot] = 0;
                                 sb.Append(string.Format(
     @"
 exec dbo.WO_UserRoles_AddRight
@@ -1401,11 +1400,11 @@ exec dbo.WO_UserRoles_AddRight
         @fullcode = '{4}',
         @modulecode = '{5}'
 ",
-                                    itemId,
-                                    GetDbStr(itemKnot),
-                                    GetDbStr(itemName),
-                                    GetDbStr(itemCode),
-                                    GetDbStr(itemBasicCode),
+                                    rightId,
+                                    GetDbStr(rightKnot),
+                                    GetDbStr(rightName),
+                                    GetDbStr(rightCode),
+                                    GetDbStr(rightFullCode),
                                     GetDbStr(moduleid)
                                 ));
                             }
@@ -1427,7 +1426,7 @@ exec WO_UserRoles_EnableModuleRights
     @moduleknot='{1}',
     @userid='{2}'
 "
-                        , GetDbStr(moduleid), GetDbStr(rolebaseknot), userId
+                        , GetDbStr(moduleid), GetDbStr(moduleKnot), userId
                     );
 
                             ds = null;
