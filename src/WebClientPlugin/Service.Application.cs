@@ -37,10 +37,10 @@ namespace WebClientPlugin {
                         error = internal_DownloadApplication(appVersion, tempPath, out zipPath, out version);
                         if (error != null) return error;
                     } else {
-                        string zPath = Path.GetFullPath(Path.Combine(tempDir, path));
-                        string wPath = Path.GetFullPath(Path.Combine(workDir, path));
-                        if (IsPathInside(zPath, tempDir) && File.Exists(zPath)) zipPath = zPath;
-                        if (!string.IsNullOrWhiteSpace(workDir) && IsPathInside(wPath, workDir) && File.Exists(wPath)) zipPath = wPath;
+                        string tempZipPath = Path.GetFullPath(Path.Combine(tempDir, path));
+                        string workZipPath = Path.GetFullPath(Path.Combine(workDir, path));
+                        if (IsPathInside(tempZipPath, tempDir) && File.Exists(tempZipPath)) zipPath = tempZipPath;
+                        if (!string.IsNullOrWhiteSpace(workDir) && IsPathInside(workZipPath, workDir) && File.Exists(workZipPath)) zipPath = workZipPath;
                         if (File.Exists(path)) zipPath = path;
                         if (string.IsNullOrEmpty(zipPath)) return internal_Error(1011, "archive not found");
                     }

@@ -153,13 +153,13 @@ namespace WebClientPlugin {
                 try {
                     if (!string.IsNullOrEmpty(path)) {
                         // используем указанный файл
-                        string zPath = Path.GetFullPath(Path.Combine(wwwTempDir, path));
-                        string wPath = Path.GetFullPath(Path.Combine(wwwWorkDir, path));
-                        if (IsPathInside(zPath, wwwTempDir) && File.Exists(zPath)) {
-                            zipPath = zPath;
+                        string tempZipPath = Path.GetFullPath(Path.Combine(wwwTempDir, path));
+                        string workZipPath = Path.GetFullPath(Path.Combine(wwwWorkDir, path));
+                        if (IsPathInside(tempZipPath, wwwTempDir) && File.Exists(tempZipPath)) {
+                            zipPath = tempZipPath;
                         }
-                        if (IsPathInside(wPath, wwwWorkDir) && File.Exists(wPath)) {
-                            zipPath = wPath;
+                        if (IsPathInside(workZipPath, wwwWorkDir) && File.Exists(workZipPath)) {
+                            zipPath = workZipPath;
                         }
                         if (File.Exists(path) && (IsPathInside(Path.GetFullPath(path), wwwTempDir) || IsPathInside(Path.GetFullPath(path), wwwWorkDir))) {
                             zipPath = path;
@@ -859,12 +859,12 @@ namespace WebClientPlugin {
                     }
                 }
                 if (isBusyApp) {
-                    bool bo = false;
+                    bool counterLockTaken = false;
                     try {
-                        System.Threading.Monitor.Enter((m_Lock), ref bo);
+                        System.Threading.Monitor.Enter((m_Lock), ref counterLockTaken);
                         System.Threading.Interlocked.Decrement(ref m_UpdateModuleCounter);
                     } finally {
-                        if (bo) Monitor.Exit((m_Lock));
+                        if (counterLockTaken) Monitor.Exit((m_Lock));
                     }
                 }
             }
