@@ -68,9 +68,7 @@ namespace lanvaria.Tcp
                 return;
             }
 
-            int isinited = Interlocked.Increment(ref m_IsServicePointManagerIsInited);
-
-            if (isinited > 1)
+            if (Interlocked.Increment(ref m_IsServicePointManagerIsInited) > 1)
             {
                 return;
             }
@@ -210,9 +208,7 @@ namespace lanvaria.Tcp
         }
         void OnQueueMessage(object message)
         {
-            bool finish = CheckInterrupt(message);
-
-            if (finish) Finish();
+            if (CheckInterrupt(message)) Finish();
         }
 
         ///////////////////////////////////////////////////////////////////////////////
@@ -365,9 +361,7 @@ namespace lanvaria.Tcp
                     else
                     {
                         request.AutomaticDecompression = DecompressionMethods.GZip;
-                        var requestCacheLevel = RequestCacheLevel.NoCacheNoStore;
-                        var requestCachePolicy = new RequestCachePolicy(requestCacheLevel);
-                        request.CachePolicy = requestCachePolicy;
+                        request.CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
                         request.SendChunked = false;
                         request.KeepAlive = false;
                         request.Pipelined = false;
@@ -383,8 +377,7 @@ namespace lanvaria.Tcp
 
                         if (preauthenticate)
                         {
-                            NetworkCredential myNetworkCredential = new NetworkCredential(authlogin, authpass);
-                            request.Credentials = myNetworkCredential;
+                            request.Credentials = new NetworkCredential(authlogin, authpass);
                             bool isproxy = false;
                             string authinfo = String.Format("{0}:{1}", authlogin, authpass);
                             authinfo = Convert.ToBase64String(Encoding.UTF8.GetBytes(authinfo));
@@ -397,15 +390,8 @@ namespace lanvaria.Tcp
                             //Поэтому нужно задавать несколько разных типов аутентификации
                             CredentialCache mycache = new CredentialCache();
 
-                            Uri myUri1 = new Uri(m_DomainURL);
-
-                            NetworkCredential myBasicNetCred = new NetworkCredential(authlogin, authpass);
-                            mycache.Add(myUri1, "Basic", myBasicNetCred);
-
-                            Uri myUri2 = new Uri(m_DomainURL);
-
-                            NetworkCredential myDigestNetCred = new NetworkCredential(authlogin, authpass, m_DomainURL);
-                            mycache.Add(myUri2, "Digest", myDigestNetCred);
+                            mycache.Add(new Uri(m_DomainURL), "Basic", new NetworkCredential(authlogin, authpass));
+                            mycache.Add(new Uri(m_DomainURL), "Digest", new NetworkCredential(authlogin, authpass, m_DomainURL));
 
 
                             request.Credentials = mycache;
@@ -466,14 +452,14 @@ namespace lanvaria.Tcp
 
                                 if (cookiesREGset.Contains(c_name) == false && c_name != name)
                                 {
-                                    var cookies___ = new string[3, 2];
+                                    var attributes = new string[3, 2];
 
 
                                     if (c_frags.Length > 1)
                                     {
                                         var item = c_frags[1].Split('=');
-                                        cookies___[0, 0] = item[0];
-                                        if (item.Length > 1) cookies___[0, 1] = item[1];
+                                        attributes[0, 0] = item[0];
+                                        if (item.Length > 1) attributes[0, 1] = item[1];
                                     }
 
 
@@ -481,8 +467,8 @@ namespace lanvaria.Tcp
                                     if (c_frags.Length > 2)
                                     {
                                         var item = c_frags[2].Split('=');
-                                        cookies___[1, 0] = item[0];
-                                        if (item.Length > 1) cookies___[1, 1] = item[1];
+                                        attributes[1, 0] = item[0];
+                                        if (item.Length > 1) attributes[1, 1] = item[1];
                                     }
 
 
@@ -490,23 +476,23 @@ namespace lanvaria.Tcp
                                     if (c_frags.Length > 3)
                                     {
                                         var item = c_frags[3].Split('=');
-                                        cookies___[2, 0] = item[0];
-                                        if (item.Length > 1) cookies___[2, 1] = item[1];
+                                        attributes[2, 0] = item[0];
+                                        if (item.Length > 1) attributes[2, 1] = item[1];
                                     }
 
                                     string c_path = "";
 
                                     for (var j = 0; j < 3; j++)
                                     {
-                                        var c_p___ = cookies___[j, 0];
-                                        var c_v___ = cookies___[j, 1];
+                                        var attributeName = attributes[j, 0];
+                                        var attributeValue = attributes[j, 1];
 
-                                        if (c_p___ != null && c_v___ != null)
+                                        if (attributeName != null && attributeValue != null)
                                         {
-                                            switch (c_p___.ToLower().Trim())
+                                            switch (attributeName.ToLower().Trim())
                                             {
                                                 case "path":
-                                                    c_path = c_v___;
+                                                    c_path = attributeValue;
                                                     break;
                                                 case "domain":
                                                     //просто не учитываем - оно нам не надо
@@ -557,8 +543,7 @@ namespace lanvaria.Tcp
                     }
 
                     //content type headers
-                    string defaultcontenttype = "application/x-www-form-urlencoded";
-                    request.ContentType = defaultcontenttype;
+                    request.ContentType = "application/x-www-form-urlencoded";
 
                     if (String.IsNullOrEmpty(contenttype) == false)
                     {
@@ -582,16 +567,16 @@ namespace lanvaria.Tcp
                                     request.Accept = headervalue;
                                     break;
                                 case "connection":
-                                    var vvv = headervalue.ToLower().Trim();
-                                    if (vvv.IndexOf("keep-alive") >= 0)
+                                    var lowervalue = headervalue.ToLower().Trim();
+                                    if (lowervalue.IndexOf("keep-alive") >= 0)
                                     {
                                         request.KeepAlive = true;
                                     }
-                                    else if (vvv.IndexOf("close") >= 0)
+                                    else if (lowervalue.IndexOf("close") >= 0)
                                     {
                                         request.KeepAlive = false;
                                     }
-                                    if (vvv.Equals("keep-alive") || vvv.Equals("close")) break;
+                                    if (lowervalue.Equals("keep-alive") || lowervalue.Equals("close")) break;
                                     request.Connection = headervalue;
                                     break;
                                 case "content-type":
@@ -631,8 +616,7 @@ namespace lanvaria.Tcp
                             break;
                         default:
                             {
-                                var encodingtemp = Encoding.GetEncoding(encoding);
-                                postdata = encodingtemp.GetBytes(requestcontent);
+                                postdata = Encoding.GetEncoding(encoding).GetBytes(requestcontent);
                                 request.ContentLength = postdata.Length;
                                 break;
                             }
@@ -644,9 +628,7 @@ namespace lanvaria.Tcp
 
                     if (postdata != null && postdata.Length > 0)
                     {
-                        IAsyncResult begingetrequeststream_result = null;
-
-                        begingetrequeststream_result = request.BeginGetRequestStream(null, null);
+                        IAsyncResult begingetrequeststream_result = request.BeginGetRequestStream(null, null);
                         if (begingetrequeststream_result.IsCompleted == false && 
                             begingetrequeststream_result.AsyncWaitHandle.WaitOne(10 * 1000, false) == false)
                         {
@@ -721,8 +703,7 @@ namespace lanvaria.Tcp
                                     if (timeout > 0)
                                     {
                                         request.Timeout = (int)timeout;
-                                        var timerRequestAbort_Elapsed = new MethodInvokerSimple(TimerRequestAbort_Elapsed);
-                                        StartTimer(timeout, timerRequestAbort_Elapsed);
+                                        StartTimer(timeout, new MethodInvokerSimple(TimerRequestAbort_Elapsed));
                                     }
 
                                     break;
@@ -734,8 +715,7 @@ namespace lanvaria.Tcp
                                     if (timeout > 0)
                                     {
                                         request.Timeout = (int)timeout;
-                                        var timerRequestExit_Elapsed = new MethodInvokerSimple(TimerRequestExit_Elapsed);
-                                        StartTimer(timeout, timerRequestExit_Elapsed);
+                                        StartTimer(timeout, new MethodInvokerSimple(TimerRequestExit_Elapsed));
                                     }
 
                                     break;
@@ -1023,61 +1003,60 @@ namespace lanvaria.Tcp
                 {
                     int length = (int)m_CR.response.ContentLength;
                     if (length <= 0) length = 1000000;
-                    int length___ = 0;
+                    int totalLength = 0;
                     for (var i = 0; i < m_CR.buffers.Count; i++)
                     {
                         var buffer = (byte[])m_CR.buffers[i];
-                        length___ += buffer.Length;
+                        totalLength += buffer.Length;
                     }
-                    var buffer_ = new byte[length___];
+                    var content = new byte[totalLength];
                     int beginpos = 0;
                     for (var i = 0; i < m_CR.buffers.Count; i++)
                     {
                         var buffer = (byte[])m_CR.buffers[i];
-                        Array.Copy(buffer, 0, buffer_, beginpos, buffer.Length);
+                        Array.Copy(buffer, 0, content, beginpos, buffer.Length);
                         beginpos += buffer.Length;
                     }
 
                     if (m_CR.response.ContentEncoding.ToLower() == "gzip")
                     {
-                        buffer_ = ZipLib.UnGZipBytes(buffer_);
+                        content = ZipLib.UnGZipBytes(content);
                     }
 
-                    var encoding__ = System.Text.Encoding.UTF8;
+                    var headerEncoding = System.Text.Encoding.UTF8;
                     int posencoding = m_CR.response.ContentType.ToLower().IndexOf("charset");
                     if (posencoding >= 0)
                     {
-                        var ee = Utils.DefineCharset(m_CR.response.ContentType, posencoding, Encoding.BigEndianUnicode);
-                        if (ee != Encoding.BigEndianUnicode)
+                        var charsetEncoding = Utils.DefineCharset(m_CR.response.ContentType, posencoding, Encoding.BigEndianUnicode);
+                        if (charsetEncoding != Encoding.BigEndianUnicode)
                         {
-                            encoding__ = ee;
+                            headerEncoding = charsetEncoding;
                         }
                     }
                     var tmpencoding = Utils.IsNullString(m_Data["responseencoding"], Encoding.UTF8.HeaderName);
-                    System.Text.Encoding encoding_ = Encoding.UTF8;
+                    System.Text.Encoding responseEncoding = Encoding.UTF8;
 
                     switch (tmpencoding)
                     {
                         case "autoheaders":
-                            encoding_ = encoding__;
+                            responseEncoding = headerEncoding;
                             break;
                         case "auto":
-                            string temp = Encoding.UTF8.GetString(buffer_, 0, buffer_.Length);
-                            var ee__ = GetCharset(temp, Encoding.BigEndianUnicode);
-                            if (ee__ != Encoding.BigEndianUnicode)
+                            var declaredEncoding = GetCharset(Encoding.UTF8.GetString(content, 0, content.Length), Encoding.BigEndianUnicode);
+                            if (declaredEncoding != Encoding.BigEndianUnicode)
                             {
-                                encoding_ = ee__;
+                                responseEncoding = declaredEncoding;
                                 break;
                             }
-                            encoding_ = encoding__;
+                            responseEncoding = headerEncoding;
                             break;
                         default:
-                            encoding_ = Encoding.GetEncoding(tmpencoding);
+                            responseEncoding = Encoding.GetEncoding(tmpencoding);
                             break;
                     }
 
-                    strm = new System.IO.MemoryStream(buffer_);
-                    reader = new System.IO.StreamReader(strm, encoding_);
+                    strm = new System.IO.MemoryStream(content);
+                    reader = new System.IO.StreamReader(strm, responseEncoding);
                     m_ResponseContent = reader.ReadToEnd();
 
                     //передаем управление поз-ю записи
@@ -1119,8 +1098,7 @@ namespace lanvaria.Tcp
                             request.Abort();
                         }
                         
-                        var gn = request.ConnectionGroupName;
-                        var closed = request.ServicePoint.CloseConnectionGroup(gn);
+                        request.ServicePoint.CloseConnectionGroup(request.ConnectionGroupName);
                     }
                     catch (Exception expt)
                     {
