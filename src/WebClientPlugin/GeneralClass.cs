@@ -12,7 +12,7 @@ namespace WebClientPlugin
 	{
         public GeneralClass()
         {
-            // The handler is created here but is not used by any code shown.
+            // The handler is created here but nothing uses it.
             h_PluginQuery = new PluginQueryInvoker(control_OnQuery);
 
             // Service and QueryToServer receive this instance, so the constructor must run before
@@ -168,7 +168,7 @@ namespace WebClientPlugin
             }
 
             // special parameters
-            CMapperXmlItemSet item2 = new CMapperXmlItemSet();
+            CMapperXmlItemSet item2;
 
             item2 = new CMapperXmlItemSet(); xmlcol.Add(item2);
             item2.Add(CMapperXmlItem.GetItem("paramkey", "method"));
@@ -244,7 +244,7 @@ namespace WebClientPlugin
             }
 
             //special output parameters
-            CMapperXmlItemSet item2 = new CMapperXmlItemSet();
+            CMapperXmlItemSet item2;
 
             item2 = new CMapperXmlItemSet();
             xmlcol.Add(item2); // -------------------------------------------------------------
@@ -568,34 +568,34 @@ namespace WebClientPlugin
 
             CMapperXmlItemSetCollection xmlout = new CMapperXmlItemSetCollection();
 
-            CMapperXmlItemSet xmlout1_0 = new CMapperXmlItemSet();
-            xmlout1_0.Name = "output";
-            xmlout.Add(xmlout1_0);
+            CMapperXmlItemSet xmloutput = new CMapperXmlItemSet();
+            xmloutput.Name = "output";
+            xmlout.Add(xmloutput);
             
-            CMapperXmlItemSet xmlout1_1 = new CMapperXmlItemSet();
-            xmlout1_0.SubSets.Add(xmlout1_1);//--------------------------------------
-            xmlout1_1.Name = "parameter";
-            xmlout1_1.IdName = "outputdata";
+            CMapperXmlItemSet xmlparameter = new CMapperXmlItemSet();
+            xmloutput.SubSets.Add(xmlparameter);//--------------------------------------
+            xmlparameter.Name = "parameter";
+            xmlparameter.IdName = "outputdata";
 
             // The result is encoded the same way as the input, UTF-8 JSON then Base64, with no
             // indents or Unicode escapes as set in the constructor.
             string return_string = Convert.ToBase64String(Encoding.UTF8.GetBytes(ParserJSON.GetString(ht_output)));
 
-            xmlout1_1.Add(CMapperXmlItem.GetItem("paramkey", "outputdata"));
-            xmlout1_1.Add(CMapperXmlItem.GetItem("paramvalue", return_string));
-            xmlout1_1.Add(CMapperXmlItem.GetItem("paramtype", 1, "string"));
-            xmlout1_1.Add(CMapperXmlItem.GetItem("paramdisposition", "base64"));
-            xmlout1_1.Add(CMapperXmlItem.GetItem("paramformat", "json"));
+            xmlparameter.Add(CMapperXmlItem.GetItem("paramkey", "outputdata"));
+            xmlparameter.Add(CMapperXmlItem.GetItem("paramvalue", return_string));
+            xmlparameter.Add(CMapperXmlItem.GetItem("paramtype", 1, "string"));
+            xmlparameter.Add(CMapperXmlItem.GetItem("paramdisposition", "base64"));
+            xmlparameter.Add(CMapperXmlItem.GetItem("paramformat", "json"));
 
             // The "common" set is added for every HTTP call, but it only gets headers when a login
             // or proc call returned a non-empty header string.
             if (httpaccess)
             {
-                CMapperXmlItemSet xmlout4 = new CMapperXmlItemSet();
-                xmlout4.Name = "common";
-                xmlout.Add(xmlout4);
+                CMapperXmlItemSet xmlcommon = new CMapperXmlItemSet();
+                xmlcommon.Name = "common";
+                xmlout.Add(xmlcommon);
                 if (!string.IsNullOrEmpty(outhttpheaders))
-                    xmlout4.Add(CMapperXmlItem.GetItem("httpheaders", outhttpheaders));
+                    xmlcommon.Add(CMapperXmlItem.GetItem("httpheaders", outhttpheaders));
             }
 
             return CMapperXmlItemSetCollection.ToXml("result", xmlout);
@@ -707,8 +707,7 @@ namespace WebClientPlugin
             string sSend = CMapperXmlItemSetCollection.ToXml("queries", xmlquery);
 
             string sReceive = OnQuery(sSend);
-            CMapperXmlItemSetCollection xmlresult = CMapperXmlItemSetCollection.FromXml(sReceive);
-            return xmlresult;
+            return CMapperXmlItemSetCollection.FromXml(sReceive);
         }
         #endregion
         /// <summary>
