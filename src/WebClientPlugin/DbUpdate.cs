@@ -21,7 +21,9 @@ namespace WebClientPlugin
             // are created only when absent, so a column added here never reaches an existing table
             // unless a separate ALTER is added. Every procedure is dropped and recreated, so
             // procedure bodies always take the latest text.
-            string sS1 = @"
+            // The text is returned exactly as written, with no substitution, so database names
+            // fixed in the script stay as they are on every server.
+            return @"
 
 -----------------------------------------------------------------
 /* Модули веб-клиента */
@@ -1639,10 +1641,6 @@ END
 EXEC sp_executesql @SQL_text6
 GO
 ";
-
-            // The text is returned exactly as written, with no substitution, so database names
-            // fixed in the script stay as they are on every server.
-            return sS1;       
         }
     }
 }
